@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace DressmakerCoop
+{
+    [DataContract]
+    public sealed class IndexedPanel
+    {
+        [DataMember] public int Index;
+        [DataMember] public WirePanel Panel;
+    }
+}
