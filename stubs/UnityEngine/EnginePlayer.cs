@@ -74,18 +74,20 @@ namespace UnityEngine {
 
 		public static string Describe() {
 			var text = new StringBuilder();
+			int fields = 0;
 			foreach (var go in Hierarchy()) {
 				foreach (var c in go.GetComponents<Component>()) {
 					if (c is Behaviour b && !b.enabled) continue;
 					if (c is Button button) text.Append(button.IsInteractable() ? "button: " : "button (disabled): ").AppendLine(Label(button));
-					else if (c is TMP_InputField field) text.Append("field: ").AppendLine(field.text);
+					else if (c is TMP_InputField field) text.Append("field ").Append(++fields).Append(": ").AppendLine(field.text);
 					else if ((c is TMP_Text || c is Text) && go.GetComponentInParent<Button>() == null && go.GetComponentInParent<TMP_InputField>() == null) {
 						string s = Plain(c is TMP_Text t ? t.text : ((Text)c).text);
 						if (s.Length > 0) text.Append("text: ").AppendLine(s);
 					}
 				}
 			}
-			foreach (var line in GUI.drawn) text.AppendLine(line);
+			foreach (var (kind, item) in GUI.drawn)
+				text.Append(kind == "field" ? "field " + ++fields : kind).Append(": ").AppendLine(item);
 			return text.ToString();
 		}
 	}

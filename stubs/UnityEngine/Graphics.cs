@@ -71,8 +71,7 @@ namespace UnityEngine {
 
 	// An orthographic camera looking along its forward axis; the screen is Screen.width by Screen.height pixels.
 	public sealed class Camera : Behaviour {
-		public static Camera main => FindObjectsOfType<Camera>() is var cameras && cameras.Length > 0
-			? Array.Find(cameras, c => c.enabled && c.gameObject.tag == "MainCamera") : null;
+		public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => c.enabled && c.gameObject.tag == "MainCamera");
 		public bool orthographic { get; set; } = true;
 		public float orthographicSize { get; set; } = 5f;
 		public RenderTexture targetTexture { get; set; }

@@ -58,8 +58,8 @@ namespace UnityEngine {
 		public delegate void WindowFunction(int id);
 		internal static string pendingClick;
 		internal static (int n, string text)? pendingField;
-		internal static List<string> drawn = new List<string>();
-		static List<string> drawing;
+		internal static List<(string kind, string text)> drawn = new List<(string, string)>();
+		static List<(string kind, string text)> drawing;
 		static int fieldCount;
 
 		public static bool enabled { get; set; } = true;
@@ -73,7 +73,7 @@ namespace UnityEngine {
 			if (pendingClick != null || pendingField != null) passes.Add(EventType.MouseUp);
 			passes.Add(EventType.Repaint);
 			foreach (var type in passes) {
-				drawing = type == EventType.Repaint ? new List<string>() : null;
+				drawing = type == EventType.Repaint ? new List<(string, string)>() : null;
 				fieldCount = 0;
 				foreach (var b in painters) {
 					if (!b.Ticking) continue;
@@ -91,7 +91,7 @@ namespace UnityEngine {
 		}
 
 		internal static void Record(string kind, string text) {
-			drawing?.Add(kind + (kind == "button" && !enabled ? " (disabled)" : "") + ": " + EnginePlayer.Plain(text));
+			drawing?.Add((kind == "button" && !enabled ? "button (disabled)" : kind, EnginePlayer.Plain(text)));
 		}
 		internal static bool Clicked(string kind, string text) {
 			Record(kind, text);
@@ -105,7 +105,7 @@ namespace UnityEngine {
 				pendingField = null;
 				text = maxLength > 0 && typed.Length > maxLength ? typed.Substring(0, maxLength) : typed;
 			}
-			drawing?.Add("field " + fieldCount + ": " + text);
+			drawing?.Add(("field", text));
 			return text;
 		}
 

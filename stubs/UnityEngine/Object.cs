@@ -41,13 +41,11 @@ namespace UnityEngine {
 			if (IsNull(obj)) return;
 			lock (pendingDestroy) if (!pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
 		}
-		public static void Destroy(Object obj, float t) => Destroy(obj);
 
 		public static void DestroyImmediate(Object obj) {
 			if (IsNull(obj)) return;
 			if (obj is GameObject go) go.DestroyNow();
-			else if (obj is Transform t) DestroyImmediate(t.gameObject);
-			else if (obj is Component c) c.DestroyNow();
+			else if (obj is Component c) { if (!(c is Transform)) c.DestroyNow(); }
 			else obj.MarkDestroyed();
 		}
 
