@@ -120,14 +120,13 @@ namespace UnityEngine {
 		public static float time { get; private set; }
 		public static float deltaTime { get; private set; }
 		public static float timeScale { get; set; } = 1f;
-		public static float maximumDeltaTime { get; set; } = 0.33333334f;
 		public static int frameCount { get; private set; }
 
 		internal static void NextFrame() {
 			float now = realtimeSinceStartup;
 			unscaledDeltaTime = now - unscaledTime;
 			unscaledTime = now;
-			deltaTime = Math.Min(unscaledDeltaTime, maximumDeltaTime) * timeScale;
+			deltaTime = Math.Min(unscaledDeltaTime, 1f / 3f) * timeScale;
 			time += deltaTime;
 			frameCount++;
 		}

@@ -34,7 +34,6 @@ namespace UnityEngine {
 		public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 		public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
 		public string tag { get; set; } = "Untagged";
-		public int layer { get; set; }
 		// Whether messages reach this object: active in a scene (assets get none).
 		internal bool Running => activeInHierarchy && scene.IsValid();
 
@@ -70,7 +69,6 @@ namespace UnityEngine {
 		}
 
 		public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-		public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 		public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -109,9 +107,7 @@ namespace UnityEngine {
 		[NonSerialized] internal GameObject gameObject_;
 		public GameObject gameObject { get => gameObject_; internal set => gameObject_ = value; }
 		public Transform transform => gameObject.transform;
-		public string tag => gameObject.tag;
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
-		public Component GetComponent(Type type) => gameObject.GetComponent(type);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 		public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -157,7 +153,6 @@ namespace UnityEngine {
 			: GameObject.roots.Where(g => g.sceneHandle == root.gameObject.sceneHandle).Select(g => g.transform).ToList();
 		public int GetSiblingIndex() => Siblings.IndexOf(this);
 		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
 		public void SetSiblingIndex(int index) {
 			if (parentTransform != null) {
 				parentTransform.children.Remove(this);
@@ -171,7 +166,6 @@ namespace UnityEngine {
 			GameObject.roots.Insert(at, gameObject);
 		}
 
-		public void SetParent(Transform parent) => SetParent(parent, true);
 		public void SetParent(Transform parent, bool worldPositionStays) {
 			Vector3 pos = position, scale = lossyScale;
 			Quaternion rot = rotation;
@@ -221,11 +215,7 @@ namespace UnityEngine {
 			get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
 			set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
 		}
-		public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-		public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 		public Vector3 forward => rotation * Vector3.forward;
-		public Vector3 up => rotation * Vector3.up;
-		public Vector3 right => rotation * Vector3.right;
 		public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 		public Vector3 TransformPoint(Vector3 position) {
 			Vector3 p = localPosition + localRotation * Vector3.Scale(localScale, position);
@@ -240,7 +230,6 @@ namespace UnityEngine {
 			Vector3 v = localRotation * Vector3.Scale(localScale, vector);
 			return parentTransform == null ? v : parentTransform.TransformVector(v);
 		}
-		public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 	}
 
 	public sealed class RectTransform : Transform {
@@ -313,7 +302,6 @@ namespace UnityEngine {
 			var copy = new GameObject(source.objectName, 0, Type.EmptyTypes, source.transform.GetType());
 			copy.SetActiveQuietly(source.activeSelf);
 			copy.tag = source.tag;
-			copy.layer = source.layer;
 			map[source] = copy;
 			map[source.transform] = copy.transform;
 			foreach (var c in source.components.Skip(1)) {

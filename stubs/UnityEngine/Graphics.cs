@@ -16,19 +16,16 @@ namespace UnityEngine {
 
 	public sealed class Texture2D : Texture {
 		Color[] pixels;
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) {
-			this.width = width; this.height = height; format = textureFormat;
+			this.width = width; this.height = height;
 			pixels = new Color[width * height];
 		}
-		public TextureFormat format { get; }
 		public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-		public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
 		public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 		// Nothing is rendered, so there is nothing to read back.
 		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
 
-		// Not PNG: a small raw format ("RAW1", width, height, then RGBA bytes) that LoadImage reads back.
+		// Not PNG: a small raw format ("RAW1", width, height, then RGBA bytes).
 		internal byte[] Encode() {
 			var stream = new MemoryStream();
 			var writer = new BinaryWriter(stream);
@@ -36,19 +33,10 @@ namespace UnityEngine {
 			foreach (var c in pixels) foreach (var v in new[] { c.r, c.g, c.b, c.a }) writer.Write((byte)Math.Round(Mathf.Clamp01(v) * 255f));
 			return stream.ToArray();
 		}
-		internal bool Decode(byte[] data) {
-			if (data == null || data.Length < 12 || new string(System.Text.Encoding.ASCII.GetChars(data, 0, 4)) != "RAW1") return false;
-			var reader = new BinaryReader(new MemoryStream(data, 4, data.Length - 4));
-			width = reader.ReadInt32(); height = reader.ReadInt32();
-			pixels = new Color[width * height];
-			for (int i = 0; i < pixels.Length; i++) { var b = reader.ReadBytes(4); pixels[i] = new Color(b[0] / 255f, b[1] / 255f, b[2] / 255f, b[3] / 255f); }
-			return true;
-		}
 	}
 
 	public static class ImageConversion {
 		public static byte[] EncodeToPNG(this Texture2D tex) => tex.Encode();
-		public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
 	}
 
 	public class RenderTexture : Texture {
@@ -72,7 +60,6 @@ namespace UnityEngine {
 	// An orthographic camera looking along its forward axis; the screen is Screen.width by Screen.height pixels.
 	public sealed class Camera : Behaviour {
 		public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => c.enabled && c.gameObject.tag == "MainCamera");
-		public bool orthographic { get; set; } = true;
 		public float orthographicSize { get; set; } = 5f;
 		public RenderTexture targetTexture { get; set; }
 		public Rect pixelRect { get; set; } = new Rect(0f, 0f, Screen.width, Screen.height);

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 
 namespace UnityEngine {
-	public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+	public enum EventType { MouseUp = 1, Repaint = 7, Layout = 8 }
 
 	public sealed class Event {
 		public static Event current { get; set; }

@@ -69,14 +69,13 @@ namespace UnityEngine.InputSystem.Controls {
 	}
 
 	public class ButtonControl : AxisControl {
-		int pressedFrame = -1, releasedFrame = -1;
+		int pressedFrame = -1;
 		public bool isPressed => value > 0.5f;
 		public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-		public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 		internal void Set(bool down) {
 			if (down == isPressed) return;
 			value = down ? 1f : 0f;
-			if (down) pressedFrame = Time.frameCount; else releasedFrame = Time.frameCount;
+			if (down) pressedFrame = Time.frameCount;
 		}
 	}
 

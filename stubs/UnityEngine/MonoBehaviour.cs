@@ -46,7 +46,7 @@ namespace UnityEngine {
 
 		public Coroutine StartCoroutine(IEnumerator routine) {
 			if (!Running) {
-				Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+				Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
 				return null;
 			}
 			var coroutine = new Coroutine(this, routine);

@@ -76,10 +76,7 @@ namespace UnityEngine {
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays);
 	}
 
-	public class ScriptableObject : Object {
-		public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-		public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-	}
+	public class ScriptableObject : Object { }
 
 	public class Resources {
 		public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live().Where(type.IsInstanceOfType).ToArray();

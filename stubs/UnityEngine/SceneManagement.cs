@@ -11,7 +11,6 @@ namespace UnityEngine.SceneManagement {
 		internal Scene(int handle) { this.handle = handle; }
 		public string name => SceneManager.NameOf(handle);
 		public bool IsValid() => handle != 0;
-		public bool isLoaded => IsValid();
 		public override string ToString() => name;
 	}
 

@@ -8,7 +8,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.Events {
 	public delegate void UnityAction();
-	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
 	// Persistent (editor-set) listeners do not exist here: scenes are built in code.
@@ -23,18 +22,8 @@ namespace UnityEngine.Events {
 	public class UnityEvent : UnityEventBase {
 		[NonSerialized] readonly List<UnityAction> calls = new List<UnityAction>();
 		public void AddListener(UnityAction call) => calls.Add(call);
-		public void RemoveListener(UnityAction call) => calls.Remove(call);
 		public override void RemoveAllListeners() => calls.Clear();
 		public void Invoke() { foreach (var call in calls.ToList()) call(); }
-	}
-
-	[Serializable]
-	public class UnityEvent<T0> : UnityEventBase {
-		[NonSerialized] readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
-		public void AddListener(UnityAction<T0> call) => calls.Add(call);
-		public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-		public override void RemoveAllListeners() => calls.Clear();
-		public void Invoke(T0 arg0) { foreach (var call in calls.ToList()) call(arg0); }
 	}
 }
 
@@ -78,10 +67,6 @@ namespace UnityEngine.EventSystems {
 		public InputButton button { get; set; }
 		public Vector2 position { get; set; }
 	}
-
-	public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
-	public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
-	public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
 
 	public abstract class BaseRaycaster : UIBehaviour { }
 }
@@ -135,7 +120,6 @@ namespace UnityEngine.UI {
 	public class ContentSizeFitter : UIBehaviour {
 		public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
 		public FitMode verticalFit { get; set; }
-		public FitMode horizontalFit { get; set; }
 	}
 
 	public class LayoutElement : UIBehaviour {
