@@ -1,36 +1,24 @@
-// Stand-in for Yarn Spinner for Unity's DialogueRunner: whether a dialogue runs, and the
-// requests to hurry up or end its current line, without a Yarn program behind it.
-using System.Threading;
+// Stand-in for Yarn Spinner for Unity's DialogueRunner. No Yarn program runs here (the game
+// stand-in's presenters are handed their lines directly), so no dialogue is ever running and
+// there is no line for the hurry-up and next-line requests to act on.
 using UnityEngine;
 
 namespace Yarn.Unity;
 
 public class DialogueRunner : MonoBehaviour
 {
-    CancellationTokenSource hurryUp = new CancellationTokenSource();
-    CancellationTokenSource nextLine = new CancellationTokenSource();
-
     public bool IsDialogueRunning { get; private set; }
-
-    public void StartDialogue(string startNode)
-    {
-        IsDialogueRunning = true;
-    }
 
     public void Stop()
     {
         IsDialogueRunning = false;
-        RequestNextLine();
     }
 
     public void RequestHurryUpLine()
     {
-        hurryUp.Cancel();
     }
 
     public void RequestNextLine()
     {
-        hurryUp.Cancel();
-        nextLine.Cancel();
     }
 }

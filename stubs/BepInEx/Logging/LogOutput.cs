@@ -1,6 +1,7 @@
-// Stand-in for BepInEx 5's console and LogOutput.log listeners.
+// Stand-in for BepInEx 5's console and LogOutput.log listeners and its capture of Unity's log.
 using System;
 using System.IO;
+using UnityEngine;
 
 namespace BepInEx.Logging;
 
@@ -13,9 +14,16 @@ internal static class LogOutput
     {
         lock (Gate)
         {
+            if (file == null) Application.logMessageReceived += Unity;
             file?.Dispose();
             file = new StreamWriter(path, false) { AutoFlush = true };
         }
+    }
+
+    static void Unity(string condition, string stackTrace, LogType type)
+    {
+        string level = type == LogType.Log ? "Info" : type == LogType.Warning ? "Warning" : "Error";
+        Write(level, "Unity Log", type == LogType.Exception ? condition + "\nStack trace:\n" + stackTrace : condition);
     }
 
     internal static void Write(string level, string source, object data)
