@@ -75,7 +75,7 @@ public class CharacterDefinition : ScriptableEnum
 
 public class GarmentVariation
 {
-    public List<PatternPanel> panels = new List<PatternPanel>();
+    public List<string> panels = new List<string>();
 }
 
 public class GarmentComponent : ScriptableEnum

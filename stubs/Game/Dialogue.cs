@@ -127,7 +127,7 @@ public class DialoguePresenter : MonoBehaviour
     {
         dialogueHolder.SetActive(true);
         dialogueText.text = line;
-        while (!InputReader.LeftMouse)
+        while (!InputReader.LeftMouse && !token.IsNextLineRequested)
         {
             await NextFrame();
         }

@@ -82,6 +82,22 @@ public class PatternPanel : MonoBehaviour
     public bool IsOverlapping => false;
     private Component PatternRenderer => patternCollider;
 
+    internal static PatternPanel Create(Dress dress, string name, GarmentComponent part, PanelState state)
+    {
+        var panelObject = new GameObject(name, typeof(PatternPanel));
+        panelObject.transform.SetParent(dress.transform, false);
+        PatternPanel panel = panelObject.GetComponent<PatternPanel>();
+        panel.garmentComponent = part;
+        panel.state = state;
+        panel.worldObj = new GameObject("World", typeof(BoxCollider2D));
+        panel.worldObj.transform.SetParent(panelObject.transform, false);
+        panel.patternCollider = panel.worldObj.GetComponent<Collider2D>();
+        panel.mannequinObj = new GameObject("Mannequin");
+        panel.mannequinObj.transform.SetParent(panelObject.transform, false);
+        panel.Show(state.hasBeenCut && !state.placedOnMannequin, state.placedOnMannequin);
+        return panel;
+    }
+
     public void ShowRepresentation2D(int index)
     {
         Show(false, false);
@@ -158,8 +174,44 @@ public class Dress : MonoBehaviour
         this.mannequin = mannequin;
     }
 
+    // Panels follow the parts' variants in the order bodice, skirt, collar, sleeves; seam i joins panels i and i + 1.
     public IEnumerator LoadDresStateAsync()
     {
+        if (mannequin != null)
+        {
+            transform.SetParent(mannequin.transform, false);
+        }
+        int index = 0;
+        foreach ((GarmentComponent part, int variant) in new (GarmentComponent, int)[] { (state.bodiceDefinition, state.bodiceVariant),
+            (state.skirtDefinition, state.skirtVariant), (state.collarDefinition, state.collarVariant), (state.sleeveDefinition, state.sleeveVariant) })
+        {
+            if (part == null)
+            {
+                continue;
+            }
+            foreach (string name in part.GetVariant(variant).panels)
+            {
+                if (state.panelStates.Count <= index)
+                {
+                    state.panelStates.Add(new PanelState());
+                }
+                panelPieces.Add(PatternPanel.Create(this, name, part, state.panelStates[index++]));
+            }
+        }
+        while (state.joinStates.Count < panelPieces.Count - 1)
+        {
+            state.joinStates.Add(new PanelJoinState());
+        }
+        for (int i = 0; i < state.joinStates.Count && i + 1 < panelPieces.Count; i++)
+        {
+            panelJoins.Add(new PanelJoin { panel = panelPieces[i], connectedPanel = panelPieces[i + 1], state = state.joinStates[i] });
+        }
+        foreach (AccessoryItemState accessory in state.accessoryStates)
+        {
+            AccessoryItem item = Instantiate(accessory.definition.prefab);
+            item.Init(accessory, this);
+            accessoryItems.Add(item);
+        }
         yield return null;
     }
 

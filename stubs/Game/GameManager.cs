@@ -49,6 +49,20 @@ public class GameManager : SingletonBehaviour<GameManager>
     public Scene CurrentScene => currentScene;
     public bool IsPaused => paused;
 
+    protected override void Awake()
+    {
+        base.Awake();
+        if (PlayerProgress.Current == null)
+        {
+            PlayerProgress.Current = PlayerProgress.Load();
+        }
+    }
+
+    void Start()
+    {
+        SetScene(currentScene, true);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetScene(Scene scene, bool force)
     {
