@@ -1,7 +1,12 @@
-// Stand-in for Yarn Spinner for Unity's LineCancellationToken, the runner's handle on the line a
-// presenter shows; here only the type that picks a presenter's RunOptionsAsync overload.
+// Stand-in for Yarn Spinner for Unity's LineCancellationToken: the runner's request, handed to a
+// presenter with its line, to move on from that line.
+using System.Threading;
+
 namespace Yarn.Unity;
 
 public struct LineCancellationToken
 {
+    public CancellationToken NextLineToken;
+
+    public bool IsNextLineRequested => NextLineToken.IsCancellationRequested;
 }
