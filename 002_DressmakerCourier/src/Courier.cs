@@ -23,6 +23,9 @@ namespace DressmakerCourier
         Action pending;
         public Action<string> Log = _ => { };
 
+        // DRESSMAKER_COURIER_RELAY points the courier at another relay server, such as a local stand-in.
+        internal static readonly string Server = Environment.GetEnvironmentVariable("DRESSMAKER_COURIER_RELAY") ?? "https://ntfy.sh";
+
         public Totals Party { get { lock (gate) return party; } }
         public bool Linked { get { lock (gate) return link != null; } }
         public int Dresses { get { lock (gate) return dresses; } }
@@ -96,7 +99,7 @@ namespace DressmakerCourier
                 if (checking != null)
                 {
                     Totals found = null; string error = null;
-                    try { found = Latest(new Relay("https://ntfy.sh", checking.Topic), checking, null); }
+                    try { found = Latest(new Relay(Server, checking.Topic), checking, null); }
                     catch (Exception e) { error = e.Message; }
                     lock (gate)
                     {
@@ -112,7 +115,7 @@ namespace DressmakerCourier
                 if (current == null) { relay = null; linkId = null; wake.WaitOne(1000); continue; }
                 // A new link resets the send state so the dress count is reported again on the new
                 // channel.
-                if (linkId != current.Id) { relay = new Relay("https://ntfy.sh", current.Topic); linkId = current.Id; lastSent = -1; next = DateTime.MinValue; }
+                if (linkId != current.Id) { relay = new Relay(Server, current.Topic); linkId = current.Id; lastSent = -1; next = DateTime.MinValue; }
 
                 try
                 {

@@ -75,7 +75,7 @@ namespace DressmakerCourier
                 : coopPresent ? "co-op and single-player shops" : "single-player shop"));
             var relay = new Thread(() =>
             {
-                try { Http.Send("GET", "https://ntfy.sh/v1/health", null); Logger.LogInfo("Courier: the relay is reachable."); }
+                try { Http.Send("GET", Courier.Server + "/v1/health", null); Logger.LogInfo("Courier: the relay is reachable."); }
                 catch (Exception error) { Logger.LogWarning("Courier: the relay is not reachable from the game: " + error.Message); }
             }) { IsBackground = true, Name = "DressmakerCourier.Check" };
             relay.Start();
