@@ -296,6 +296,7 @@ namespace DressmakerCoop.Plugin
         {
             string key = SessionSettings.Generate();
             steamPlan = new SteamPlan { Host = true, Key = key };
+            modeSetting.Value = "Steam"; Config.Save();
             RestartSession();
             // The port is read through a callback because the listener starts on the worker thread
             // and may not exist yet; until it does, 0 is reported.
@@ -309,6 +310,7 @@ namespace DressmakerCoop.Plugin
         internal void StartSteamGuest(int port, string key, string partner)
         {
             steamPlan = new SteamPlan { Host = false, Port = port, Key = key };
+            modeSetting.Value = "Steam"; Config.Save();
             RestartSession();
             Notify("Joining " + (partner ?? "your friend") + "'s co-op session through Steam.");
         }
@@ -839,6 +841,7 @@ namespace DressmakerCoop.Plugin
             bindSetting.Value = (settings.Bind ?? "").Trim(); portSetting.Value = settings.Port;
             keySetting.Value = settings.Key ?? ""; nameSetting.Value = (settings.Name ?? "").Trim();
             Config.Save(); settings.Open = false;
+            directChosen = true;
             Logger.LogInfo("Co-op settings saved; mode=" + settings.Mode);
             RestartSession();
         }
