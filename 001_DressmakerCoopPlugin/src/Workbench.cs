@@ -310,6 +310,7 @@ namespace DressmakerCoop.Plugin
             }
             if (Profile.Active)
             {
+                plugin.Campaign.HideEnding();
                 BeginTransition(Profile.Leave());
             }
         }
