@@ -198,7 +198,6 @@ public class GossipReport : MonoBehaviour
             yield return null;
         }
         revealed = true;
-        continueButton.gameObject.SetActive(revealed);
     }
 }
 
@@ -207,7 +206,7 @@ public class KnighthoodScene : MonoBehaviour
     [SerializeField] private GameObject closeButton;
     [SerializeField] private Button _turnOverButton;
     [SerializeField] private Button envelopeButton;
-    private bool _viewingFrontPage = true;
+    private bool _viewingFrontPage;
     bool open;
 
     public bool IsOpen => open;
@@ -215,11 +214,11 @@ public class KnighthoodScene : MonoBehaviour
     private IEnumerator RevealRoutine()
     {
         open = true;
+        _viewingFrontPage = true;
         float end = Time.time + 1f;
         while (Time.time < end && !InputReader.LeftMouseDown)
         {
             yield return null;
         }
-        closeButton.SetActive(true);
     }
 }

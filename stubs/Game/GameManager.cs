@@ -66,10 +66,6 @@ public class GameManager : SingletonBehaviour<GameManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetScene(Scene scene, bool force)
     {
-        if (!allowSceneChange && !force)
-        {
-            return;
-        }
         currentScene = scene;
         foreach (KeyValuePair<Scene, GameObject> view in views)
         {
