@@ -3,13 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BepInEx;
+using Framework;
+using HarmonyLib;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace DressmakerCourier.Tests
 {
-    // The courier against the relay stand-in on 127.0.0.1, started in this process once: the
-    // courier reads DRESSMAKER_COURIER_RELAY when its type is first used.
+    // The courier plugin in the stand-in shop against the relay stand-in on 127.0.0.1, started in
+    // this process once: the courier reads DRESSMAKER_COURIER_RELAY when its type is first used.
     [Collection("Engine")]
     public sealed class CourierTests : IDisposable
     {
@@ -20,18 +23,21 @@ namespace DressmakerCourier.Tests
             Environment.SetEnvironmentVariable("DRESSMAKER_COURIER_RELAY", relay.Address);
         }
 
-        GameObject game, shop;
+        GameObject plugin;
 
         [Fact]
-        public void PastedCodeIsProbedAndStoredWithGoldAlreadySentAsBaseline()
+        public void PastedCodeIsProbedAndStoredWithGoldAlreadySentAsBaselineAndUnlinkRemovesIt()
         {
             var link = LinkCode.Create();
             PartySends(link, 250);
             OpenShop(null);
             Paste(link.Code);
             Until(() => Saved().Code != null);
-            Assert.Equal(link.Code, Saved().Code);
-            Assert.Equal(250, Saved().Credited);
+            Assert.Equal((link.Code, 250L), (Saved().Code, Saved().Credited));
+            Until(() => EnginePlayer.Describe().Contains("Unlink"));
+            EnginePlayer.Click("Unlink");
+            EnginePlayer.Frame();
+            Assert.Null(Saved().Code);
         }
 
         [Fact]
@@ -44,21 +50,20 @@ namespace DressmakerCourier.Tests
         }
 
         [Fact]
-        public void ReportReachesTheRelayAndOpensOnlyWithTheLinksCode()
+        public void FinishedDressReachesTheRelayAndOpensOnlyWithTheLinksCode()
         {
             var link = LinkCode.Create();
-            var courier = new Courier();
-            courier.Use(link, "shop-a", 3);
-            courier.Start();
-            try
-            {
-                Relay.Message sent = null;
-                Until(() => (sent = new Relay(relay.Address, link.Topic).Poll().FirstOrDefault()) != null);
-                var report = Json.Decode<Totals>(link.Open(sent.Text));
-                Assert.Equal((Totals.Shop, "shop-a", 3), (report.From, report.ShopId, report.Dresses));
-                Assert.Null(LinkCode.Create().Open(sent.Text));
-            }
-            finally { courier.Stop(); }
+            OpenShop(new SoloState { Code = link.Code, ShopId = "solo-test" });
+            var dress = new GameObject("Dress").AddComponent<Dress>();
+            dress.Initialize(new DressState(), false, null);
+            GameManager.Instance.activeDress = dress;
+            SingletonBehaviour<MannequinScene>.Instance.FinishDress();
+            Relay.Message[] sent = null;
+            Until(() => (sent = new Relay(relay.Address, link.Topic).Poll().ToArray())
+                .Any(m => Json.Decode<Totals>(link.Open(m.Text)).Dresses == 1));
+            var report = Json.Decode<Totals>(link.Open(sent.Last().Text));
+            Assert.Equal((Totals.Shop, "solo-test", 1), (report.From, report.ShopId, report.Dresses));
+            Assert.All(sent, m => Assert.Null(LinkCode.Create().Open(m.Text)));
         }
 
         // 1000 is the highest total; the later 400 is stale and must neither lower it nor pay twice.
@@ -82,16 +87,19 @@ namespace DressmakerCourier.Tests
                 new Relay(relay.Address, link.Topic).Publish(link.Seal(Json.Encode(new Totals { From = Totals.Party, Gold = gold })));
         }
 
-        // A single-player game with a save loaded, and the courier plugin on its own object.
+        // The shop scene with a fresh save loaded, and the courier plugin on its own object, as the Launcher has them.
         void OpenShop(SoloState saved)
         {
-            Paths.SetRoot(Path.Combine(Path.GetTempPath(), "courier-" + Guid.NewGuid().ToString("N")));
+            string root = Path.Combine(Path.GetTempPath(), "courier-" + Guid.NewGuid().ToString("N"));
+            Paths.SetRoot(root);
+            EnginePlayer.DataRoot = Directory.CreateDirectory(Path.Combine(root, "PersistentData")).FullName;
+            EnginePlayer.SceneBuilder = StandInScenes.Build;
             if (saved != null) File.WriteAllBytes(SoloPath, Json.Encode(saved));
-            game = new GameObject("GameManager");
-            game.AddComponent<GameManager>();
             PlayerProgress.Current = new PlayerProgress();
-            shop = new GameObject("DressmakerCourier");
-            shop.AddComponent<CourierAddon>();
+            SceneManager.LoadScene("PatternCutting");
+            plugin = new GameObject("local.dressmaker.courier");
+            UnityEngine.Object.DontDestroyOnLoad(plugin);
+            plugin.AddComponent<CourierAddon>();
             EnginePlayer.Frame();
         }
 
@@ -118,10 +126,12 @@ namespace DressmakerCourier.Tests
             }
         }
 
+        // The plugin patches FinishDress in Awake and never unpatches; each test's plugin gets its own patch.
         public void Dispose()
         {
-            if (shop != null) UnityEngine.Object.Destroy(shop);
-            if (game != null) UnityEngine.Object.Destroy(game);
+            if (plugin != null) UnityEngine.Object.Destroy(plugin);
+            new Harmony("local.dressmaker.courier").UnpatchAll("local.dressmaker.courier");
+            SceneManager.LoadScene("Empty");
             EnginePlayer.Frame();
         }
     }
