@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace DressmakerCoop.Plugin
@@ -87,8 +89,15 @@ namespace DressmakerCoop.Plugin
         /// </summary>
         public static void PrepareDressRemoval()
         {
+            Dress old = GameManager.Instance.activeDress;
+            if (old == null) return;
+            FieldInfo parent = AccessTools.Field(typeof(InventoryButtonIcon), "parent");
             foreach (InventoryButtonIcon icon in Resources.FindObjectsOfTypeAll<InventoryButtonIcon>())
-                if (icon.gameObject.scene.IsValid() && icon.gameObject.activeInHierarchy) icon.gameObject.SetActive(false);
+            {
+                Transform button = (Transform)parent.GetValue(icon);
+                if (button != null && old.PanelPieces.Exists(p => p.InventoryButton != null && button.IsChildOf(p.InventoryButton.transform)))
+                    icon.gameObject.SetActive(false);
+            }
         }
 
         private IEnumerator Install(PlayerProgress progress, DressState dress)
