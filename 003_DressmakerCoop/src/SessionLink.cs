@@ -105,6 +105,7 @@ namespace DressmakerCoop
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         void Serve(TcpClient client)
