@@ -79,7 +79,7 @@ namespace DressmakerCoop.Tests
             GameManager.Instance.StartCoroutine(model.LoadDresStateAsync());
             string ownDress = DressCodec.Capture(dress);
 
-            partner.Send(new Message { Kind = "campaign_start", Campaign = Saved(null).Campaign });
+            partner.Send(new Message { Kind = "campaign_start", Campaign = Saved().Campaign });
             EnginePlayer.Key("F8");
             Choose("Enter shared shop");
             Until(() => plugin.Campaign.Active && !plugin.Work.Profile.Busy && PartnerSeesMeInShop());
@@ -97,7 +97,7 @@ namespace DressmakerCoop.Tests
         [Fact]
         public void GuestEntersOnItsOwnAndComesBackFromTheTitleToTheSameCampaign()
         {
-            JoinRawHost(Saved(null));
+            JoinRawHost(Saved());
             Until(() => plugin.Campaign.Active);
             Press("Quit to title");
             Until(() => !plugin.Campaign.Active && !GameManager.HasInstance);
@@ -109,21 +109,114 @@ namespace DressmakerCoop.Tests
             Assert.False(File.Exists(Path.Combine(EnginePlayer.DataRoot, "player87.json")));
         }
 
+        [Fact]
+        public void BuyingFabricChargesTheSharedCoinsAndStockOnce()
+        {
+            Host(Saved());
+            var item = (ShopItemInfo)AccessTools.Field(typeof(Shop), "itemInfo").GetValue(Shop.Instance);
+            AccessTools.Field(typeof(ShopItemInfo), "_fabric").SetValue(item, cloth);
+            AccessTools.Field(typeof(ShopItemInfo), "_length").SetValue(item, 3);
+            AccessTools.Method(typeof(ShopItemInfo), "Buy").Invoke(item, null);
+            Until(() => partnerView.Campaign.Gold == 88 && PlayerProgress.Current.gold == 88);
+            Assert.Equal(3f, partnerView.Campaign.Stock.Single(s => s.Key == "fabric/f1").Quantity);
+            Assert.Equal(3f, PlayerProgress.Current.ownedFabricPieces.Sum(p => p.length));
+        }
+
+        [Fact]
+        public void BellRungInTheSharedShopIsClaimedAndRungByTheHost()
+        {
+            Host(Saved());
+            Press("Ring the bell");
+            bool presented = false;
+            Until(() => (presented |= CampaignActions.Desk().IsPresenting) && partnerView.Campaign.Receipts.Count == 1);
+            Assert.Null(partnerView.Campaign.Receipts[0].Error);
+            Assert.Null(partnerView.Campaign.Busy);
+        }
+
+        [Fact]
+        public void AcceptingTheOfferedCommissionReloadsTheShopOntoIt()
+        {
+            Host(Saved(offered: "q1"));
+            Press("Measuring");
+            var scene = (MeasuringScene)AccessTools.Field(typeof(GameManager), "measuring").GetValue(GameManager.Instance);
+            var paper = (MeasurePaper)AccessTools.Field(typeof(PersonMeasurer), "paper").GetValue(scene.ActiveMeasurer);
+            paper.SetBustMeasurement(90);
+            paper.SetWaistMeasurement(70);
+            paper.SetHipsMeasurement(95);
+            paper.ConfirmBodyMeasurement();
+            Until(() => partnerView.Campaign.ActiveQuest == "q1" && plugin.Campaign.Current.Epoch == 1);
+            Settled();
+            Assert.Same(quest, PlayerProgress.Current.CurrentQuestDefinition);
+            Assert.Equal(90f, PlayerProgress.Current.characterMeasurementsCm[quest.questGiverCharacter].bust);
+        }
+
+        [Fact]
+        public void HandInWaitsForThePartnersApprovalThenCompletesTheCommission()
+        {
+            Host(Saved(p => p.activeCommissions.Add(new QuestState { questDefinition = quest }), dress: Dress(true)));
+            GameManager.Instance.SetScene(GameManager.Scene.Photo, false);
+            Press("Submit");
+            Until(() => partnerView.Campaign.Queue.Any(i => i.Action == "submit" && i.Awaiting));
+            Assert.Equal(0, partnerView.Campaign.Completed);
+            partner.Send(new Message { Kind = "campaign_approve", RequestId = partnerView.Campaign.Queue[0].Id, Action = "approve" });
+            Until(() => partnerView.Campaign.Completed == 1);
+            Settled();
+            Assert.Same(quest, PlayerProgress.Current.completedQuests.Single().questDefinition);
+            Assert.Empty(PlayerProgress.Current.activeCommissions);
+        }
+
+        [Fact]
+        public void PartnersRequestAsksForApprovalAndTheAnswerReachesTheHost()
+        {
+            JoinRawHost(Saved());
+            Settled();
+            partner.Send(new Message { Kind = "campaign_request", RequestId = "sell-1", Action = "sell" });
+            Press("Accept");
+            Until(() => !partnerView.Campaign.Queue.Single().Awaiting);
+            Assert.DoesNotContain("Your partner wants to sell the dress.", EnginePlayer.Describe());
+        }
+
+        [Fact]
+        public void HostsConversationShowsInTheGuestsDialogueBoxAndTheGuestsAnswerReachesTheHost()
+        {
+            JoinRawHost(Saved());
+            Settled();
+            Press("Sketchbook");
+            partner.Send(new Message { Kind = "campaign_request", RequestId = "bell-1", Action = "bell" });
+            partner.Send(new Message { Kind = "campaign_claim", RequestId = "bell-1" });
+            partner.Send(new Message { Kind = "campaign_present", Presentation = new CampaignPresentation
+                { Active = true, Revision = 7, Character = "c1", Speaker = "Mme Q", Text = "A gown for the ball?", Options = { "Gladly", "Not today" } } });
+            var presenter = AccessTools.Field(typeof(FrontDesk), "dialoguePresenter").GetValue(CampaignActions.Desk());
+            var line = (TMP_Text)AccessTools.Field(typeof(DialoguePresenter), "dialogueText").GetValue(presenter);
+            Until(() => GameManager.Instance.CurrentScene == GameManager.Scene.Shop && line.text == "A gown for the ball?" && line.gameObject.activeInHierarchy);
+            Press("Gladly");
+            Until(() => partnerView.Campaign.Controls.Any(c => c.Action == "option" && c.Index == 0 && c.PresentationRevision == 7));
+        }
+
         T Asset<T>(T asset) where T : Object
         {
             assets.Add(asset);
             return asset;
         }
 
-        // A saved shared shop: 100 coins, the cloth in its catalog, and what shape adds.
-        Snapshot Saved(Action<PlayerProgress, CampaignState> shape)
+        // A saved shared shop with 100 coins and the cloth in its catalog; progress adds to it, and
+        // a dress becomes its shared working dress.
+        Snapshot Saved(Action<PlayerProgress> progress = null, string offered = null, DressState dress = null)
         {
-            var progress = CampaignCodec.Fresh();
-            progress.gold = 100;
-            progress.unlockedFabrics.Add(cloth);
-            var campaign = CampaignCodec.Capture("c0ffee", progress);
-            shape?.Invoke(progress, campaign);
-            return new Snapshot { Campaign = campaign };
+            var profile = CampaignCodec.Fresh();
+            profile.gold = 100;
+            profile.unlockedFabrics.Add(cloth);
+            progress?.Invoke(profile);
+            var saved = new Snapshot { Campaign = CampaignCodec.Capture("c0ffee", profile) };
+            saved.Campaign.ProposedQuest = offered;
+            if (dress != null)
+                saved.Garments.Add(Collaboration.Create(new Message
+                {
+                    Garment = "workbench", Payload = DressCodec.Capture(dress),
+                    Topology = new List<SeamTopology> { new SeamTopology { A = 0, B = 1 }, new SeamTopology { A = 1, B = 2 } },
+                    Layout = Enumerable.Range(0, 3).Select(i => new PanelLayout { Index = i, Rotation = new WireRotation { W = 1 } }).ToList()
+                }));
+            return saved;
         }
 
         DressState Dress(bool complete)
@@ -150,6 +243,25 @@ namespace DressmakerCoop.Tests
             Until(() => EnginePlayer.Field(1, "127.0.0.1:" + rawHost.Port) && EnginePlayer.Field(2, Key));
             Press("Join");
             Until(() => plugin.Work.Connected);
+        }
+
+        // This plugin hosts its saved shop as a player does on the title's Co-op page, and the
+        // partner joins it.
+        void Host(Snapshot saved)
+        {
+            new CampaignStore(Path.Combine(Paths.ConfigPath, "DressmakerCoop", "campaign.save")).Save(saved);
+            Press("Co-op");
+            Press("Host on LAN or VPN");
+            Until(() => plugin.Work.Connected && plugin.Server != null);
+            partner = new SessionClient("127.0.0.1", plugin.Server.Port, Key, plugin.Fingerprint, "guest", null, Guid.NewGuid().ToString("N"));
+            partnerView = partner.Welcome.State;
+            Press("Open the shared shop");
+            Settled();
+        }
+
+        void Settled()
+        {
+            Until(() => plugin.Campaign.Active && !plugin.Work.Profile.Busy && !plugin.Campaign.Frozen && plugin.Campaign.Current.Busy == null);
         }
 
         bool PartnerSeesMeInShop()
