@@ -235,8 +235,11 @@ namespace DressmakerCoop
             try
             {
                 var connecting = client.BeginConnect(host, port, null, null);
-                using (connecting.AsyncWaitHandle)
-                    if (!connecting.AsyncWaitHandle.WaitOne(5000)) throw new IOException("Connection timed out");
+                // A connect that completed at once may hand out a wait handle shared by every
+                // completed call, which must not be disposed.
+                if (!connecting.CompletedSynchronously)
+                    using (connecting.AsyncWaitHandle)
+                        if (!connecting.AsyncWaitHandle.WaitOne(5000)) throw new IOException("Connection timed out");
                 client.EndConnect(connecting);
                 client.NoDelay = true;
                 client.ReceiveTimeout = client.SendTimeout = 5000;
