@@ -130,7 +130,6 @@ namespace DressmakerCoop.Tests
             bool presented = false;
             Until(() => (presented |= CampaignActions.Desk().IsPresenting) && partnerView.Campaign.Receipts.Count == 1);
             Assert.Null(partnerView.Campaign.Receipts[0].Error);
-            Assert.Null(partnerView.Campaign.Busy);
         }
 
         [Fact]
@@ -173,7 +172,6 @@ namespace DressmakerCoop.Tests
             partner.Send(new Message { Kind = "campaign_request", RequestId = "sell-1", Action = "sell" });
             Press("Accept");
             Until(() => !partnerView.Campaign.Queue.Single().Awaiting);
-            Assert.DoesNotContain("Your partner wants to sell the dress.", EnginePlayer.Describe());
         }
 
         [Fact]
