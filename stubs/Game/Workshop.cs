@@ -139,6 +139,7 @@ public class SewingController : MonoBehaviour
         this.join = join;
         accuracyTotal = 0f;
         stitches = 0;
+        GameManager.Instance.SetScene(GameManager.Scene.Sewing, false);
     }
 
     public void ConstructSewingLine(PanelJoin join, out List<PanelJoin> line, out PatternPanel panel)
