@@ -168,19 +168,11 @@ public class Dress : MonoBehaviour
     public List<AccessoryItem> AccessoryItems => accessoryItems;
     private AccessoryBatchRenderer AccessoryBatcher { get; set; }
 
+    // Panels follow the parts' variants in the order bodice, skirt, collar, sleeves; seam i joins panels i and i + 1.
     public void Initialize(DressState state, bool preview, Mannequin mannequin)
     {
         this.state = state;
         this.mannequin = mannequin;
-    }
-
-    // Panels follow the parts' variants in the order bodice, skirt, collar, sleeves; seam i joins panels i and i + 1.
-    public IEnumerator LoadDresStateAsync()
-    {
-        if (mannequin != null)
-        {
-            transform.SetParent(mannequin.transform, false);
-        }
         int index = 0;
         foreach ((GarmentComponent part, int variant) in new (GarmentComponent, int)[] { (state.bodiceDefinition, state.bodiceVariant),
             (state.skirtDefinition, state.skirtVariant), (state.collarDefinition, state.collarVariant), (state.sleeveDefinition, state.sleeveVariant) })
@@ -205,6 +197,14 @@ public class Dress : MonoBehaviour
         for (int i = 0; i < state.joinStates.Count && i + 1 < panelPieces.Count; i++)
         {
             panelJoins.Add(new PanelJoin { panel = panelPieces[i], connectedPanel = panelPieces[i + 1], state = state.joinStates[i] });
+        }
+    }
+
+    public IEnumerator LoadDresStateAsync()
+    {
+        if (mannequin != null)
+        {
+            transform.SetParent(mannequin.transform, false);
         }
         foreach (AccessoryItemState accessory in state.accessoryStates)
         {
