@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx;
+using DressmakerCoop;
+using DressmakerCoop.Plugin;
+using Framework;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// The plugin hosts on loopback as the title screen's "Host on LAN or VPN" does, in the stand-in
+// shop with a four-panel dress (seam i joins panels i and i + 1); the partner is a second
+// SessionClient from the library, since two plugins would share their statics.
+[Collection("Engine")]
+public sealed class CraftingTests : IDisposable
+{
+    const string Key = "crafting-test-key-0123456789";
+    readonly List<ScriptableEnum> assets = new List<ScriptableEnum>();
+    readonly GameObject holder;
+    readonly CoopPlugin plugin;
+    readonly SessionClient partner;
+
+    public CraftingTests()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "crafting-" + Guid.NewGuid().ToString("N"));
+        Paths.SetRoot(root);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "local.dressmaker.coop.cfg"), "[Session]\nBindAddress = 127.0.0.1\nPort = 0\n");
+        EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
+        Directory.CreateDirectory(EnginePlayer.DataRoot);
+        EnginePlayer.SceneBuilder = StandInScenes.Build;
+        PlayerProgress.Current = null;
+        holder = new GameObject("local.dressmaker.coop");
+        UnityEngine.Object.DontDestroyOnLoad(holder);
+        plugin = holder.AddComponent<CoopPlugin>();
+        SceneManager.LoadScene("PatternCutting");
+        EnginePlayer.Frame();
+        var manager = GameManager.Instance;
+        manager.activeDress = Build(Dress(90f));
+        plugin.ConnectDirect(true, null, Key, "host");
+        Until(() => plugin.Work.Connected && plugin.Server != null);
+        partner = new SessionClient("127.0.0.1", plugin.Server.Port, Key, plugin.Fingerprint, "partner");
+    }
+
+    [Fact]
+    public void PartLocksAreTakenRefusedAndReleasedBetweenThePlayers()
+    {
+        var work = plugin.Work;
+        work.Create();
+        Until(() => work.Current != null);
+        work.Join();
+        Until(() => work.Joined);
+        var manager = GameManager.Instance;
+        var dress = manager.activeDress;
+        var sewing = (SewingController)AccessTools.Field(typeof(MannequinScene), "sewingController").GetValue(MannequinScene.Instance);
+
+        string lease = Lock("seam/0").State.Garments[0].Parts.First(p => p.Resource == "seam/0").Token;
+        sewing.InitializeWith(dress.panelJoins[0]);
+        Until(() => work.Error != null);
+        Assert.Contains("partner", work.Error);
+        Assert.NotEqual(GameManager.Scene.Sewing, manager.CurrentScene);
+
+        sewing.InitializeWith(dress.panelJoins[2]);
+        Until(() => work.Own("seam/2") && manager.CurrentScene == GameManager.Scene.Sewing);
+        Assert.Equal("part_busy", Lock("panel/3").Error);
+
+        AccessTools.Method(typeof(SewingController), "Finish").Invoke(sewing, new object[] { true });
+        var stitch = new DressPatch();
+        stitch.Joins.Add(new IndexedJoin { Index = 0, Join = new WireJoin { Stitched = true, Accuracy = .75f } });
+        Assert.True(partner.Send(new Message { Kind = "part_edit", Garment = Workbench.SharedId, Lease = lease, Patch = stitch, Release = true }).Ok);
+        Until(() => dress.state.joinStates[0].hasBeenStitched && work.Current.Parts.All(p => p.Owner == null) && work.Idle);
+        Assert.True(DressWire.Decode(Shared().Payload).Joins[2].Stitched);
+        Assert.True(Lock("panel/3").Ok);
+    }
+
+    [Fact]
+    public void PartnersPublishedDressIsRebuiltInThePreview()
+    {
+        string garment = "dress-" + partner.Welcome.Player, first = DressCodec.Capture(Dress(80f)), second = DressCodec.Capture(Dress(85f));
+        Assert.True(partner.Send(new Message { Kind = "create", Garment = garment, Payload = first }).Ok);
+        Until(() => plugin.PartnerPayload == first);
+        var own = GameManager.Instance.activeDress;
+        plugin.ViewPartner();
+        Until(() => plugin.Preview.Applied == first);
+        Assert.Equal(80f, plugin.Preview.Model.state.measurements.bust);
+        Assert.Equal(4, plugin.Preview.Model.PanelPieces.Count);
+        Assert.True(partner.Send(new Message { Kind = "update", Garment = garment, Revision = 1, Payload = second }).Ok);
+        Until(() => plugin.Preview.Applied == second);
+        plugin.Preview.Exit(true);
+        Assert.Same(own, GameManager.Instance.activeDress);
+        Assert.Equal(90f, own.state.measurements.bust);
+    }
+
+    Reply Lock(string resource)
+    {
+        return partner.Send(new Message { Kind = "part_lock", Garment = Workbench.SharedId, Resources = new[] { resource } });
+    }
+
+    Garment Shared()
+    {
+        return partner.Send(new Message { Kind = "snapshot" }).State.Garments.Find(g => g.Id == Workbench.SharedId);
+    }
+
+    T Asset<T>(params string[] panels) where T : ScriptableEnum, new()
+    {
+        var asset = new T { GUID = Guid.NewGuid().ToString("N") };
+        if (asset is GarmentComponent part) part.variations.Add(new GarmentVariation { panels = panels.ToList() });
+        assets.Add(asset);
+        return asset;
+    }
+
+    BodiceDefinition bodice;
+    SkirtDefinition skirt;
+    MannequinDisplayColor colour;
+
+    DressState Dress(float bust)
+    {
+        bodice = bodice ?? Asset<BodiceDefinition>("front", "back");
+        skirt = skirt ?? Asset<SkirtDefinition>("front", "back");
+        colour = colour ?? Asset<MannequinDisplayColor>();
+        var state = new DressState { bodiceDefinition = bodice, skirtDefinition = skirt, mannequinDisplayColor = colour };
+        state.measurements.bust = bust;
+        for (int i = 0; i < 4; i++) state.panelStates.Add(new PanelState());
+        for (int i = 0; i < 3; i++) state.joinStates.Add(new PanelJoinState());
+        return state;
+    }
+
+    static Dress Build(DressState state)
+    {
+        Dress dress = UnityEngine.Object.Instantiate(GameManager.Instance.dressPrefab);
+        dress.Initialize(state, false, null);
+        var load = dress.LoadDresStateAsync();
+        while (load.MoveNext()) { }
+        return dress;
+    }
+
+    static void Until(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Thread.Sleep(10);
+            EnginePlayer.Frame();
+        }
+    }
+
+    public void Dispose()
+    {
+        partner?.Dispose();
+        UnityEngine.Object.DestroyImmediate(holder);
+        SceneManager.LoadScene("None");
+        EnginePlayer.Frame();
+        foreach (var asset in assets) UnityEngine.Object.DestroyImmediate(asset);
+        PlayerProgress.Current = null;
+    }
+}
