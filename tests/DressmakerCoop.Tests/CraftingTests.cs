@@ -94,6 +94,64 @@ public sealed class CraftingTests : IDisposable
         Assert.Equal(90f, own.state.measurements.bust);
     }
 
+    [Fact]
+    public void TapeMeasurementsAndSketchbookChoicesReachTheOtherPlayer()
+    {
+        var state = EnterCampaign();
+        var measuring = AccessTools.Field(typeof(GameManager), "measuring").GetValue(GameManager.Instance);
+        var paper = (MeasurePaper)AccessTools.Field(typeof(PersonMeasurer), "paper").GetValue(AccessTools.Field(typeof(MeasuringScene), "personMeasurer").GetValue(measuring));
+        EnginePlayer.Frame();
+        paper.SetBustMeasurement(93.5f);
+        Until(() => Seen()?.Design is DesignPreview d && d.HasBust && d.Bust == 93.5f && d.MeasureRevision > 0);
+
+        string context = state.Id + "/" + state.Epoch + "/";
+        GameManager.Instance.SetScene(GameManager.Scene.Sketchbook, false);
+        Presence(new CursorPresence { Screen = "", Tick = 1, Design = new DesignPreview {
+            MeasureContext = context + state.ProposedQuest, MeasureRevision = 1, HasHips = true, Hips = 98.75f,
+            DraftContext = context + state.ActiveQuest, DraftRevision = 1, Bodice = bodice.GUID, Skirt = skirt.GUID } });
+        Until(() => (float)AccessTools.Field(typeof(MeasurePaper), "_hipsCm").GetValue(paper) == 98.75f);
+        Until(() => AccessTools.Field(typeof(Sketchbook), "_selectedBodice").GetValue(Sketchbook.Instance) == bodice);
+    }
+
+    [Fact]
+    public void CursorsMeetOnTheSameScreenAndHideOnAnother()
+    {
+        var state = EnterCampaign();
+        string screen = state.Id + "/" + state.Epoch + "/" + GameManager.Instance.CurrentScene;
+        plugin.Cursors.TestPoint = new Vector2(Screen.width * .25f, Screen.height * .5f);
+        Until(() => Seen() is CursorPresence c && c.Visible && c.Screen == screen && Math.Abs(c.X - .25f) < .001f);
+
+        Presence(new CursorPresence { Screen = screen, X = .7f, Y = .4f, Tick = 1, Visible = true });
+        Until(() => plugin.Cursors.PartnerVisible);
+        Assert.Equal(Screen.width * .7f, plugin.Cursors.PartnerPoint.x, 1f);
+        Presence(new CursorPresence { Screen = state.Id + "/" + state.Epoch + "/Mannequin", X = .7f, Y = .4f, Tick = 2, Visible = true });
+        Until(() => plugin.Cursors.PartnerSample.Tick == 2);
+        EnginePlayer.Frame();
+        Assert.False(plugin.Cursors.PartnerVisible);
+    }
+
+    // The host starts a shared campaign and enters the shared shop with it.
+    CampaignState EnterCampaign()
+    {
+        var campaign = plugin.Campaign;
+        campaign.Start();
+        Until(() => campaign.Current != null);
+        campaign.Join();
+        Until(() => campaign.Active && !campaign.Frozen && !plugin.Work.Profile.Busy);
+        return campaign.Current;
+    }
+
+    // The host player's presence as the partner sees it.
+    CursorPresence Seen()
+    {
+        return partner.Send(new Message { Kind = "snapshot" }).State.Players.Find(p => p.Id == plugin.Work.PlayerId)?.Cursor;
+    }
+
+    void Presence(CursorPresence cursor)
+    {
+        Assert.True(partner.Send(new Message { Kind = "presence", Cursor = cursor }).Ok);
+    }
+
     Reply Lock(string resource)
     {
         return partner.Send(new Message { Kind = "part_lock", Garment = Workbench.SharedId, Resources = new[] { resource } });
