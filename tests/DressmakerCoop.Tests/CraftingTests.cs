@@ -38,8 +38,7 @@ public sealed class CraftingTests : IDisposable
         plugin = holder.AddComponent<CoopPlugin>();
         SceneManager.LoadScene("PatternCutting");
         EnginePlayer.Frame();
-        var manager = GameManager.Instance;
-        manager.activeDress = Build(Dress(90f));
+        GameManager.Instance.activeDress = Build(Dress(90f));
         plugin.ConnectDirect(true, null, Key, "host");
         Until(() => plugin.Work.Connected && plugin.Server != null);
         partner = new SessionClient("127.0.0.1", plugin.Server.Port, Key, plugin.Fingerprint, "partner");
@@ -57,6 +56,7 @@ public sealed class CraftingTests : IDisposable
         var dress = manager.activeDress;
         var sewing = (SewingController)AccessTools.Field(typeof(MannequinScene), "sewingController").GetValue(MannequinScene.Instance);
 
+        // The partner's seam 0 takes panels 0 and 1; this player's seam 2 takes panels 2 and 3.
         string lease = Lock("seam/0").State.Garments[0].Parts.First(p => p.Resource == "seam/0").Token;
         sewing.InitializeWith(dress.panelJoins[0]);
         Until(() => work.Error != null);
@@ -128,6 +128,39 @@ public sealed class CraftingTests : IDisposable
         Until(() => plugin.Cursors.PartnerSample.Tick == 2);
         EnginePlayer.Frame();
         Assert.False(plugin.Cursors.PartnerVisible);
+    }
+
+    // In the shared shop the dress comes from the host's draft and the roll on the table is the
+    // shop's stock: slicing it off shortens the stock too.
+    [Fact]
+    public void InTheSharedShopTheDraftedDressIsSharedAndItsRollIsTheShopStock()
+    {
+        var campaign = plugin.Campaign;
+        var work = plugin.Work;
+        EnterCampaign();
+        var fabric = Asset<Fabric>();
+        QuestDefinition.RepeatingQuest = Asset<QuestDefinition>();
+        MannequinDisplayColor.Beige = colour;
+        PlayerProgress.Current.unlockedPatterns.AddRange(new GarmentComponent[] { bodice, skirt });
+        PlayerProgress.Current.unlockedFabrics.Add(fabric);
+        campaign.Action("free");
+        Until(() => campaign.Current.ActiveQuest != null && campaign.Current.Busy == null && !campaign.Frozen);
+        campaign.Action("design", campaign.Current.ActiveQuest, 0, new DesignSpec { Bodice = bodice.GUID, Skirt = skirt.GUID, Bust = .5f, Waist = .5f, Hips = .5f });
+        campaign.Buy("fabric/" + fabric.GUID, 5);
+        Until(() => work.Current != null && campaign.Current.Busy == null && !campaign.Frozen && !work.Profile.Busy
+            && PlayerProgress.Current.ownedFabricPieces.Any(p => p.fabric == fabric && p.length == 5f));
+        Assert.Equal(bodice.GUID, DressWire.Decode(Shared().Payload).Bodice);
+
+        var room = CuttingRoom.Instance;
+        var roll = new GameObject("Roll", typeof(InventoryItem)).GetComponent<InventoryItem>();
+        AccessTools.Field(typeof(InventoryItem), "fabricPiece").SetValue(roll, PlayerProgress.Current.ownedFabricPieces.Find(p => p.fabric == fabric));
+        GameManager.Instance.SetScene(GameManager.Scene.Cutting, false);
+        room.OnFabricSelected(roll);
+        Until(() => work.Idle && work.Current.Table.Length == 5f);
+        room.DiscardFabricSlice(1f, false);
+        Until(() => work.Idle && work.HeldJobs == 0 && work.Current.Table.Length == 4f);
+        Assert.Equal(4f, campaign.Current.Stock.Find(s => s.Key == "fabric/" + fabric.GUID).Quantity);
+        Assert.Equal(4f, Shared().Table.Length);
     }
 
     // The host starts a shared campaign and enters the shared shop with it.
@@ -213,6 +246,8 @@ public sealed class CraftingTests : IDisposable
         SceneManager.LoadScene("None");
         EnginePlayer.Frame();
         foreach (var asset in assets) UnityEngine.Object.DestroyImmediate(asset);
+        QuestDefinition.RepeatingQuest = null;
+        MannequinDisplayColor.Beige = null;
         PlayerProgress.Current = null;
     }
 }
