@@ -234,8 +234,7 @@ namespace DressmakerCoop
             try
             {
                 var connecting = client.BeginConnect(host, port, null, null);
-                using (connecting.AsyncWaitHandle)
-                    if (!connecting.AsyncWaitHandle.WaitOne(5000)) throw new IOException("Connection timed out");
+                if (!connecting.AsyncWaitHandle.WaitOne(5000)) throw new IOException("Connection timed out");
                 client.EndConnect(connecting);
                 client.NoDelay = true;
                 client.ReceiveTimeout = client.SendTimeout = 5000;
