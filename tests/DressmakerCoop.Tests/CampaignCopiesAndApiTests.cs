@@ -187,6 +187,7 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
         if (holder != null) UnityEngine.Object.DestroyImmediate(holder);
         SceneManager.LoadScene("None");
         EnginePlayer.Frame();
+        PlayerProgress.Current = null;
         try { Directory.Delete(root, true); } catch (IOException) { }
     }
 }
