@@ -97,6 +97,25 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
         Assert.Empty(Directory.GetFiles(Path.Combine(Saves, "campaigns")));
     }
 
+    [Fact]
+    public void StartingOverIsRefusedWhileThePartnerIsInTheSharedShop()
+    {
+        string live = Path.Combine(Saves, "campaign.save");
+        new CampaignStore(live).Save(Shop(0, 0, 10));
+        Host();
+        using (var partner = new SessionClient("127.0.0.1", plugin.Server.Port, Key, plugin.Fingerprint, "guest"))
+        {
+            partner.Send(new Message { Kind = "presence", Cursor = new CursorPresence { Screen = "shop", InShop = true } });
+            Until(() => Current != null && plugin.Campaign.PlayerCount == 2);
+            Press("Start over");
+            Press("Start over");
+            Until(() => EnginePlayer.Describe().Contains("Both players must return to their personal shops first"));
+        }
+        Assert.Equal(Id, Current.Id);
+        Assert.Equal(Id, new CampaignStore(live).Load().Campaign.Id);
+        Assert.False(Directory.Exists(Path.Combine(Saves, "campaigns")));
+    }
+
     // The guest's copy was forked at revision 40 and played on; the host's own copy was played
     // on past 40 too. The copy written last continues and the other is kept.
     [Fact]
