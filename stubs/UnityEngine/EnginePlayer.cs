@@ -48,6 +48,8 @@ namespace UnityEngine {
 			var button = Hierarchy().SelectMany(g => g.GetComponents<Button>())
 				.LastOrDefault(b => b.isActiveAndEnabled && b.IsInteractable() && Label(b) == text);
 			if (button != null) {
+				if (Mouse.current == null) InputSystem.InputSystem.AddDevice<Mouse>();
+				Mouse.current.Click();
 				try { button.onClick.Invoke(); } catch (Exception e) { Debug.LogException(e); }
 				return true;
 			}

@@ -1,5 +1,5 @@
 // Stand-in for the Input System package (UnityEngine.InputSystem) and the legacy Input class: devices exist once
-// added; EnginePlayer.Key holds a keyboard key for one frame.
+// added; EnginePlayer.Key holds a keyboard key for one frame, and a click on a uGUI button presses the mouse's left button for one.
 using System;
 using System.Collections.Generic;
 
@@ -24,7 +24,10 @@ namespace UnityEngine.InputSystem {
 		}
 
 		internal static void NextFrame() {
-			foreach (var device in devices) if (device is Keyboard keyboard) keyboard.NextFrame();
+			foreach (var device in devices) {
+				if (device is Keyboard keyboard) keyboard.NextFrame();
+				if (device is Mouse mouse) mouse.NextFrame();
+			}
 		}
 	}
 
@@ -35,6 +38,15 @@ namespace UnityEngine.InputSystem {
 	public class Mouse : Pointer {
 		public static Mouse current { get; internal set; }
 		public Controls.ButtonControl leftButton { get; } = new Controls.ButtonControl();
+		bool clicked;
+
+		internal void Click() { clicked = true; }
+
+		// A click is down for the coming frame and up the frame after.
+		internal void NextFrame() {
+			leftButton.Set(clicked);
+			clicked = false;
+		}
 	}
 
 	public class Keyboard : InputDevice {
