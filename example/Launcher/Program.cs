@@ -45,6 +45,7 @@ static class Program
         EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
         Directory.CreateDirectory(EnginePlayer.DataRoot);
         EnginePlayer.SceneBuilder = StandInScenes.Build;
+        StandInContent.Load();
 
         LoadPlugins();
         SceneManager.LoadScene("TitleScreen");

@@ -34,7 +34,7 @@ public static class InputReader
     public static bool SewButton
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return false; }
+        get { return Mouse.current != null && Mouse.current.leftButton.isPressed; }
     }
 
     public static bool LeftKey
@@ -127,7 +127,9 @@ public class DialoguePresenter : MonoBehaviour
     {
         dialogueHolder.SetActive(true);
         dialogueText.text = line;
-        while (!InputReader.LeftMouse && !token.IsNextLineRequested)
+        int shownAt = Time.frameCount;
+        // A click moves the line on, but not the click that brought it up.
+        while (!(InputReader.LeftMouse && Time.frameCount > shownAt + 1) && !token.IsNextLineRequested)
         {
             await NextFrame();
         }
@@ -142,7 +144,7 @@ public class DialoguePresenter : MonoBehaviour
         {
             DialogueOption option = options[i];
             Button button = Instantiate(choiceButtonPrefab, choiceContainer);
-            button.GetComponentInChildren<TMP_Text>().text = option.ToString();
+            button.GetComponentInChildren<TMP_Text>().text = option.Text;
             button.onClick.AddListener(() => chosen.TrySetResult(option));
             activeChoiceButtons.Add(button);
         }

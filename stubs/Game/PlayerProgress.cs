@@ -1,4 +1,5 @@
-// Stands in for the game's player progress, options and save files (Assembly-CSharp).
+// Stands in for the game's player progress, options and save files (Assembly-CSharp). A new profile starts with
+// 100 coins and the loaded stand-in content's patterns, fabrics and accessories unlocked.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -26,15 +27,15 @@ public class PlayerProgress
     internal static int CurrentSlot;
 
     public string playerName = "";
-    public int gold;
+    public int gold = 100;
     public float prestige;
     public int activeCommissionIndex;
     public List<QuestState> activeCommissions = new List<QuestState>();
     public List<QuestState> completedQuests = new List<QuestState>();
-    public List<GarmentComponent> unlockedPatterns = new List<GarmentComponent>();
-    public List<Fabric> unlockedFabrics = new List<Fabric>();
+    public List<GarmentComponent> unlockedPatterns = new List<GarmentComponent>(StandInContent.Patterns);
+    public List<Fabric> unlockedFabrics = new List<Fabric>(StandInContent.Fabrics);
     public List<Fabric> newFabrics = new List<Fabric>();
-    public List<AccessoryDefinition> unlockedAccessories = new List<AccessoryDefinition>();
+    public List<AccessoryDefinition> unlockedAccessories = new List<AccessoryDefinition>(StandInContent.Accessories);
     public List<AccessoryDefinition> newAccessories = new List<AccessoryDefinition>();
     public List<GossipReportDefinition> shownGossipReports = new List<GossipReportDefinition>();
     public List<FabricPiece> ownedFabricPieces = new List<FabricPiece>();

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Framework;
 using TMPro;
 using UnityEngine;
@@ -51,6 +52,8 @@ public class FrontDesk : MonoBehaviour
         }
     }
 
+    // The bell brings the campaign's next customer, who asks for a dress and, if the player agrees, becomes the
+    // proposed commission.
     private IEnumerator PresentationLoop()
     {
         presenting = true;
@@ -60,6 +63,28 @@ public class FrontDesk : MonoBehaviour
             _progressChanges.Dequeue();
             yield return null;
         }
+        GameManager manager = GameManager.Instance;
+        PlayerProgress progress = PlayerProgress.Current;
+        _requestedQuest = !_bellRung || manager.ActiveCampaign == null ? null : manager.ActiveCampaign.quests.Find(q =>
+            !progress.HasCompletedQuest(q) && !progress.activeCommissions.Exists(s => s.questDefinition == q));
+        if (_requestedQuest != null)
+        {
+            CharacterDefinition customer = _requestedQuest.questGiverCharacter;
+            yield return Say(customer, "Good day! Could you make me a dress?");
+            DialogueOption[] options = { new DialogueOption { Text = "Gladly" }, new DialogueOption { Text = "Not today" } };
+            Task<DialogueOption> answer = dialoguePresenter.RunOptionsAsync(options, default(LineCancellationToken));
+            while (!answer.IsCompleted)
+            {
+                yield return null;
+            }
+            bool agreed = answer.Result == options[0];
+            if (agreed)
+            {
+                manager.proposedQuest = _requestedQuest;
+            }
+            yield return Say(customer, agreed ? "Wonderful. Take my measurements when you are ready." : "Another time, then.");
+        }
+        dialoguePresenter.Hide();
         _bellRung = false;
         _requestedQuest = null;
         _requestedGossipReport = null;
@@ -67,6 +92,18 @@ public class FrontDesk : MonoBehaviour
         SetAllNavigationButtonsEnabled(true);
         presenting = false;
         _presentationLoop = null;
+    }
+
+    private IEnumerator Say(CharacterDefinition character, string line)
+    {
+        dialoguePresenter.SetCharacter(character, null);
+        dialoguePresenter.ShowCharacterEntrance(null);
+        FadeInDialogueHolder();
+        Task said = dialoguePresenter.RunLineAsync(line, default(LineCancellationToken));
+        while (!said.IsCompleted)
+        {
+            yield return null;
+        }
     }
 
     private void SetAllNavigationButtonsEnabled(bool enabled)
@@ -96,6 +133,15 @@ public class ShopItemInfo : MonoBehaviour
     [SerializeField] private Fabric _fabric;
     [SerializeField] private AccessoryDefinition _accessory;
     [SerializeField] private int _length = 1;
+    [SerializeField] private TMP_Text description;
+
+    public void Show(Fabric fabric, AccessoryDefinition accessory)
+    {
+        _fabric = fabric;
+        _accessory = accessory;
+        ScriptableEnum item = fabric != null ? fabric : accessory;
+        description.text = item.name + ": " + (fabric != null ? fabric.cost : accessory.cost) + " coins";
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Buy()
@@ -117,6 +163,17 @@ public class ShopItemInfo : MonoBehaviour
 public class Shop : SingletonBehaviour<Shop>
 {
     [SerializeField] private ShopItemInfo itemInfo;
+    [SerializeField] private GameObject storeWindow;
+
+    public void Open()
+    {
+        storeWindow.SetActive(true);
+    }
+
+    public void Close()
+    {
+        storeWindow.SetActive(false);
+    }
 
     public void RefreshInventory()
     {
@@ -169,6 +226,24 @@ public class Sketchbook : SingletonBehaviour<Sketchbook>
         PlayerProgress progress = PlayerProgress.Current;
         progress.activeCommissions.Add(new QuestState { questDefinition = QuestDefinition.RepeatingQuest });
         progress.SwitchActiveCommission(progress.activeCommissions.Count - 1);
+    }
+
+    // A pattern picked in the book becomes the selected part of its kind.
+    public void Choose(GarmentComponent part)
+    {
+        if (part is BodiceDefinition bodice)
+        {
+            _selectedBodice = bodice;
+            _selectedBodiceVariant = 0;
+            bodiceName.text = bodice.name;
+        }
+        else if (part is SkirtDefinition skirt)
+        {
+            _selectedSkirt = skirt;
+            _selectedSkirtVariant = 0;
+        }
+        CheckCollarsAndSleeves();
+        OnItemCycled?.Invoke();
     }
 
     private void CheckCollarsAndSleeves()
@@ -273,6 +348,20 @@ public class MeasurePaper : MonoBehaviour
 public class PersonMeasurer : MonoBehaviour
 {
     [SerializeField] private MeasurePaper paper;
+
+    // The tape goes round the customer who proposed the commission.
+    public void Measure()
+    {
+        QuestDefinition quest = GameManager.Instance.proposedQuest;
+        if (quest == null || quest.questGiverCharacter == null)
+        {
+            return;
+        }
+        Measurements body = quest.questGiverCharacter.measurements;
+        paper.SetBustMeasurement(body.bust);
+        paper.SetWaistMeasurement(body.waist);
+        paper.SetHipsMeasurement(body.hips);
+    }
 }
 
 public class Gear : MonoBehaviour
@@ -307,6 +396,7 @@ public class MeasuringScene : MonoBehaviour
 public class PhotoScene : MonoBehaviour
 {
     public Mannequin mannequin;
+    [SerializeField] private GameObject giftPicker;
     private Dress _displayDress;
     bool activeDressMode;
 
@@ -352,6 +442,7 @@ public class PhotoScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GiftDress()
     {
+        giftPicker.SetActive(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using Framework;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 public class FabricUsageCounter
 {
@@ -62,8 +63,14 @@ public class CuttingRoom : SingletonBehaviour<CuttingRoom>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CutOutFabric(PatternPanel panel)
     {
+        if (_displayedFabricPiece == null)
+        {
+            return;
+        }
         panel.CutOutWithMaterial();
-        panel.state.fabric = _displayedFabricPiece == null ? null : _displayedFabricPiece.fabric;
+        panel.state.fabric = _displayedFabricPiece.fabric;
+        // No dragging here: the cut piece goes straight onto the mannequin.
+        panel.ShowRepresentationMannequin(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -127,6 +134,7 @@ public class SewingController : MonoBehaviour
     [SerializeField] private Camera sewCamera;
     [SerializeField] private MeshFilter patternLineMeshFilter;
     [SerializeField] private SewingSpeedControl speedControl;
+    const int StitchesPerSeam = 1;
     PanelJoin join;
     float accuracyTotal;
     int stitches;
@@ -153,6 +161,10 @@ public class SewingController : MonoBehaviour
     {
         accuracyTotal += accuracy;
         stitches++;
+        if (stitches >= StitchesPerSeam)
+        {
+            Finish(true);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -161,13 +173,20 @@ public class SewingController : MonoBehaviour
         if (completed && join != null)
         {
             join.GetStitched(AverageAccuracy);
+            GameManager.Instance.CheckDressCompletion();
         }
         join = null;
+        GameManager.Instance.SetScene(GameManager.Scene.Mannequin, false);
     }
 
+    // The machine runs while the sew button is held: one stitch a frame.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (join != null && InputReader.SewButton)
+        {
+            AddStitch(1f);
+        }
     }
 }
 
@@ -182,7 +201,10 @@ public class MannequinScene : SingletonBehaviour<MannequinScene>
     public Mannequin mannequin;
     [SerializeField] private SewingController sewingController;
     [SerializeField] private GameObject finishDressPrompt;
+    [SerializeField] private GameObject photoButton;
+    [SerializeField] private Transform sewButtonHolder;
     private Dictionary<PanelJoin, JoinUI> _joinUI = new Dictionary<PanelJoin, JoinUI>();
+    string sewnSignature;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishDress()
@@ -192,11 +214,33 @@ public class MannequinScene : SingletonBehaviour<MannequinScene>
         {
             finishDressPrompt.SetActive(false);
         }
+        GameManager.Instance.SetScene(GameManager.Scene.Photo, false);
     }
 
+    // A seam whose two panels are on the mannequin and that is not sewn yet gets a sew button.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSewButtons(bool animate)
     {
+        foreach (PanelJoin old in new List<PanelJoin>(_joinUI.Keys))
+        {
+            DestroyJoinUI(old);
+        }
+        Dress dress = GameManager.Instance.activeDress;
+        if (dress == null)
+        {
+            return;
+        }
+        for (int i = 0; i < dress.panelJoins.Count; i++)
+        {
+            PanelJoin join = dress.panelJoins[i];
+            if (join.state.hasBeenStitched || !join.panel.state.placedOnMannequin || !join.connectedPanel.state.placedOnMannequin)
+            {
+                continue;
+            }
+            string label = "Sew seam " + (i + 1);
+            SewButton button = StandInScenes.ButtonNamed(label, sewButtonHolder, label, () => sewingController.InitializeWith(join)).gameObject.AddComponent<SewButton>();
+            _joinUI[join] = new JoinUI { button = button, animationDone = true };
+        }
     }
 
     private void UpdateScores()
@@ -220,9 +264,21 @@ public class MannequinScene : SingletonBehaviour<MannequinScene>
         }
     }
 
+    // The sew buttons follow the dress's seams and placed panels; a sewn dress offers to be finished, a
+    // finished one the photo studio.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        Dress dress = GameManager.Instance.activeDress;
+        finishDressPrompt.SetActive(dress != null && dress.state.sewingComplete && !dress.state.finished);
+        photoButton.SetActive(dress != null && dress.state.finished);
+        string sewn = dress == null ? "" : dress.GetInstanceID() + "/" + dress.panelJoins.FindAll(j => j.state.hasBeenStitched).Count
+            + "/" + dress.PanelPieces.FindAll(p => p.state.placedOnMannequin).Count;
+        if (sewn != sewnSignature)
+        {
+            sewnSignature = sewn;
+            UpdateSewButtons(false);
+        }
     }
 }
 
@@ -418,8 +474,10 @@ public class SidebarInventory : SingletonBehaviour<SidebarInventory>
         ACCESSORIES = Accessories
     }
 
+    [SerializeField] private GameObject holder;
     readonly List<PatternPanel> patterns = new List<PatternPanel>();
     Tab currentTab;
+    string shown;
 
     public Tab CurrentTab => currentTab;
 
@@ -444,6 +502,50 @@ public class SidebarInventory : SingletonBehaviour<SidebarInventory>
 
     public void RefreshFabrics()
     {
+        shown = null;
+    }
+
+    // At the cutting table the sidebar holds the shop's fabric rolls (a click lays one on the table) and the
+    // active dress's uncut patterns (a click cuts one out of the fabric on the table).
+    private void Update()
+    {
+        bool cutting = GameManager.Instance.CurrentScene == GameManager.Scene.Cutting;
+        holder.SetActive(cutting);
+        Dress dress = GameManager.Instance.activeDress;
+        List<FabricPiece> rolls = PlayerProgress.Current.ownedFabricPieces;
+        string contents = (dress == null ? "" : dress.GetInstanceID() + "/" + dress.PanelPieces.FindAll(p => !p.state.hasBeenCut).Count)
+            + "/" + string.Join(",", rolls.ConvertAll(r => r.GetHashCode().ToString()).ToArray());
+        if (!cutting || contents == shown)
+        {
+            return;
+        }
+        shown = contents;
+        foreach (Transform item in holder.transform)
+        {
+            Destroy(item.gameObject);
+        }
+        foreach (FabricPiece roll in rolls)
+        {
+            if (roll.fabric == null)
+            {
+                continue;
+            }
+            Button button = StandInScenes.ButtonNamed(roll.fabric.name, holder.transform, roll.fabric.name, null);
+            InventoryItem item = button.gameObject.AddComponent<InventoryItem>();
+            StandInScenes.Set(item, "fabricPiece", roll);
+            button.onClick.AddListener(() => item.OnPointerClick(null));
+        }
+        if (dress == null)
+        {
+            return;
+        }
+        foreach (PatternPanel panel in dress.PanelPieces)
+        {
+            if (!panel.state.hasBeenCut)
+            {
+                StandInScenes.ButtonNamed(panel.name, holder.transform, panel.name, () => SingletonBehaviour<CuttingRoom>.Instance.CutOutFabric(panel));
+            }
+        }
     }
 
     public void RefreshAccessories()
