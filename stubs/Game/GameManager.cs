@@ -142,6 +142,8 @@ public class GameManager : SingletonBehaviour<GameManager>
         {
             quest.dress = activeDress.state;
         }
+        // The handed-in dress leaves the workroom with its customer.
+        ClearDress();
         progress.activeCommissions.Remove(quest);
         progress.completedQuests.Add(quest);
         progress.activeCommissionIndex = 0;
