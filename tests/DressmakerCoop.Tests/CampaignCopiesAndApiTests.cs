@@ -1,15 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
-using BepInEx;
 using DressmakerCoop;
 using DressmakerCoop.Plugin;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static PluginStage;
 
 // The shared campaign's saved copies, taking over, reconnecting and the API for other mods,
 // through the plugin as the Launcher loads it, hosting or joining on 127.0.0.1.
@@ -17,8 +15,9 @@ using Xunit;
 public sealed class CampaignCopiesAndApiTests : IDisposable
 {
     const string Key = "campaign-copies-test-key", Id = "0123456789abcdef0123456789abcdef";
-    readonly string root = Path.Combine(Path.GetTempPath(), "coop-copies-" + Guid.NewGuid().ToString("N"));
-    GameObject holder;
+    // The stand-ins as the Launcher sets them up, with the session settings a player saved
+    // (port 0: any free port).
+    readonly string root = Prepare("coop-copies", "BindAddress = 127.0.0.1\nPort = 0\nKey = " + Key + "\n");
     CoopPlugin plugin;
 
     string Saves => Path.Combine(root, "BepInEx", "config", "DressmakerCoop");
@@ -33,41 +32,15 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
         }
     };
 
-    // The plugin loaded as the Launcher loads it, with the session settings a player saved
-    // (port 0: any free port).
-    void Launch(int port = 0)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "local.dressmaker.coop.cfg"),
-            "[Session]\nBindAddress = 127.0.0.1\nPort = " + port + "\nKey = " + Key + "\n");
-        Paths.SetRoot(root);
-        EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
-        EnginePlayer.SceneBuilder = StandInScenes.Build;
-        holder = new GameObject("local.dressmaker.coop");
-        UnityEngine.Object.DontDestroyOnLoad(holder);
-        plugin = holder.AddComponent<CoopPlugin>();
-        SceneManager.LoadScene("TitleScreen");
-        EnginePlayer.Frame();
-    }
-
     void Host()
     {
-        Launch();
+        plugin = Launch("TitleScreen");
         Press("Co-op");
         Press("Host on LAN or VPN");
         Until(() => plugin.Work.Connected);
     }
 
-    static void Until(Func<bool> done, double seconds = 20)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out; the screen shows:\n" + EnginePlayer.Describe());
-            EnginePlayer.Frame();
-            Thread.Sleep(15);
-        }
-    }
+    static void Until(Func<bool> done, double seconds = 20) => PluginStage.Until(done, seconds);
 
     static void Press(string label, double seconds = 20) => Until(() => EnginePlayer.Click(label), seconds);
 
@@ -138,7 +111,7 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
     [Fact]
     public void TheGuestHostsItsOwnCopyOnceTheHostIsGoneAndTheFormerHostJoinsIt()
     {
-        Launch();
+        plugin = Launch("TitleScreen");
         var gone = new SessionHost(IPAddress.Loopback, 0, Key, plugin.Fingerprint, true, "host-credential", Shop(0, 0, 10));
         int port = gone.Port;
         var former = new SessionClient("127.0.0.1", port, Key, plugin.Fingerprint, "host", "host-credential");
@@ -203,10 +176,7 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
         EnginePlayer.Frame();
         SceneManager.LoadScene("TitleScreen");
         EnginePlayer.Frame();
-        if (holder != null) UnityEngine.Object.DestroyImmediate(holder);
-        SceneManager.LoadScene("None");
-        EnginePlayer.Frame();
+        Close(plugin, root);
         PlayerProgress.Current = null;
-        try { Directory.Delete(root, true); } catch (IOException) { }
     }
 }

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using BepInEx;
 using DressmakerCoop.Plugin;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -21,9 +19,8 @@ namespace DressmakerCoop.Tests
     public sealed class CampaignTests : IDisposable
     {
         const string Key = "campaign-tests-key-0123456789", HostCredential = "raw-host";
-        readonly string root = Path.Combine(Path.GetTempPath(), "coop-campaign-" + Guid.NewGuid().ToString("N"));
+        readonly string root;
         readonly List<Object> assets = new List<Object>();
-        readonly GameObject holder;
         readonly CoopPlugin plugin;
         readonly Fabric cloth;
         readonly QuestDefinition quest;
@@ -33,32 +30,22 @@ namespace DressmakerCoop.Tests
 
         public CampaignTests()
         {
-            Paths.SetRoot(root);
-            EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
-            Directory.CreateDirectory(EnginePlayer.DataRoot);
-            EnginePlayer.SceneBuilder = StandInScenes.Build;
-            File.WriteAllText(Path.Combine(Paths.ConfigPath, "local.dressmaker.coop.cfg"),
-                "[Session]\nPort = 0\nKey = " + Key + "\nBindAddress = 127.0.0.1\n");
+            root = PluginStage.Prepare("coop-campaign", "Port = 0\nKey = " + Key + "\nBindAddress = 127.0.0.1\n");
             cloth = Asset(new Fabric { GUID = "F1", cost = 4 });
             quest = Asset(new QuestDefinition { GUID = "Q1", questGiverCharacter = Asset(new CharacterDefinition { GUID = "C1" }) });
             MannequinDisplayColor.Beige = Asset(new MannequinDisplayColor { GUID = "M1" });
-            holder = new GameObject("coop");
-            Object.DontDestroyOnLoad(holder);
-            plugin = holder.AddComponent<CoopPlugin>();
-            SceneManager.LoadScene("TitleScreen");
-            EnginePlayer.Frame();
+            plugin = PluginStage.Launch("TitleScreen");
         }
 
         public void Dispose()
         {
             partner?.Dispose();
-            Object.DestroyImmediate(holder);
+            Object.DestroyImmediate(plugin.gameObject);
             rawHost?.Dispose();
-            SceneManager.LoadScene("Empty");
+            PluginStage.Close(null, root);
             foreach (var asset in assets) Object.DestroyImmediate(asset);
             MannequinDisplayColor.Beige = null;
             PlayerProgress.Current = null;
-            try { Directory.Delete(root, true); } catch (IOException) { }
         }
 
         [Fact]
@@ -267,35 +254,25 @@ namespace DressmakerCoop.Tests
             return partnerView.Players.Any(p => p.Id != partner.Welcome.Player && p.Cursor != null && p.Cursor.InShop);
         }
 
-        void Press(string label)
-        {
-            Until(() => EnginePlayer.Click(label));
-        }
+        void Press(string label) => Until(() => EnginePlayer.Click(label));
 
         // A button of the co-op panel that F8 opens.
         void Choose(string label)
         {
             Until(() => EnginePlayer.Describe().Contains("button: " + label + Environment.NewLine));
-            EnginePlayer.Click(label);
-            EnginePlayer.Frame();
+            PluginStage.Tap(label);
         }
 
         // Runs frames until done, while the partner keeps its seat and reports where it is.
         void Until(Func<bool> done)
         {
-            var limit = DateTime.UtcNow.AddSeconds(20);
             var presence = DateTime.MinValue;
-            while (!done())
+            PluginStage.Until(done, 20, () => plugin.Campaign.Error + plugin.Work.Error, () =>
             {
-                if (DateTime.UtcNow > limit) throw new TimeoutException(EnginePlayer.Describe() + plugin.Campaign.Error + plugin.Work.Error);
-                if (partner != null && DateTime.UtcNow > presence)
-                {
-                    presence = DateTime.UtcNow.AddMilliseconds(100);
-                    partnerView = partner.Send(new Message { Kind = "presence", Cursor = new CursorPresence { Screen = "Shop", X = .5f, Y = .5f, InShop = true } }).State;
-                }
-                EnginePlayer.Frame();
-                Thread.Sleep(5);
-            }
+                if (partner == null || DateTime.UtcNow <= presence) return;
+                presence = DateTime.UtcNow.AddMilliseconds(100);
+                partnerView = partner.Send(new Message { Kind = "presence", Cursor = new CursorPresence { Screen = "Shop", X = .5f, Y = .5f, InShop = true } }).State;
+            });
         }
     }
 }

@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BepInEx;
 using Framework;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static PluginStage;
 
 namespace DressmakerCourier.Tests
 {
@@ -35,8 +35,7 @@ namespace DressmakerCourier.Tests
             Until(() => Saved().Code != null);
             Assert.Equal((link.Code, 250L), (Saved().Code, Saved().Credited));
             Until(() => EnginePlayer.Describe().Contains("Unlink"));
-            EnginePlayer.Click("Unlink");
-            EnginePlayer.Frame();
+            Tap("Unlink");
             Assert.Null(Saved().Code);
         }
 
@@ -90,10 +89,7 @@ namespace DressmakerCourier.Tests
         // The shop scene with a fresh save loaded, and the courier plugin on its own object, as the Launcher has them.
         void OpenShop(SoloState saved)
         {
-            string root = Path.Combine(Path.GetTempPath(), "courier-" + Guid.NewGuid().ToString("N"));
-            Paths.SetRoot(root);
-            EnginePlayer.DataRoot = Directory.CreateDirectory(Path.Combine(root, "PersistentData")).FullName;
-            EnginePlayer.SceneBuilder = StandInScenes.Build;
+            Prepare("courier");
             if (saved != null) File.WriteAllBytes(SoloPath, Json.Encode(saved));
             PlayerProgress.Current = new PlayerProgress();
             SceneManager.LoadScene("PatternCutting");
@@ -105,34 +101,20 @@ namespace DressmakerCourier.Tests
 
         static void Paste(string text)
         {
-            EnginePlayer.Click("Courier");
-            EnginePlayer.Frame();
+            Tap("Courier");
             EnginePlayer.Field(1, text);
-            EnginePlayer.Click("Link");
-            EnginePlayer.Frame();
+            Tap("Link");
         }
 
         static string SoloPath => Path.Combine(Paths.ConfigPath, "DressmakerCourier.json");
         static SoloState Saved() => Json.Decode<SoloState>(File.ReadAllBytes(SoloPath));
-
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
-                Thread.Sleep(15);
-                EnginePlayer.Frame();
-            }
-        }
 
         // The plugin patches FinishDress in Awake and never unpatches; each test's plugin gets its own patch.
         public void Dispose()
         {
             if (plugin != null) UnityEngine.Object.Destroy(plugin);
             new Harmony("local.dressmaker.courier").UnpatchAll("local.dressmaker.courier");
-            SceneManager.LoadScene("Empty");
-            EnginePlayer.Frame();
+            Close(null);
         }
     }
 }

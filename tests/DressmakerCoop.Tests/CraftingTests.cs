@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using BepInEx;
 using DressmakerCoop;
 using DressmakerCoop.Plugin;
 using Framework;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
+using static PluginStage;
 
 // The plugin hosts on loopback as the title screen's "Host on LAN or VPN" does, in the stand-in
 // shop with a four-panel dress (seam i joins panels i and i + 1); the partner is a second
@@ -20,24 +17,14 @@ public sealed class CraftingTests : IDisposable
 {
     const string Key = "crafting-test-key-0123456789";
     readonly List<ScriptableEnum> assets = new List<ScriptableEnum>();
-    readonly GameObject holder;
     readonly CoopPlugin plugin;
     readonly SessionClient partner;
 
     public CraftingTests()
     {
-        string root = Path.Combine(Path.GetTempPath(), "crafting-" + Guid.NewGuid().ToString("N"));
-        Paths.SetRoot(root);
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, "local.dressmaker.coop.cfg"), "[Session]\nBindAddress = 127.0.0.1\nPort = 0\n");
-        EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
-        Directory.CreateDirectory(EnginePlayer.DataRoot);
-        EnginePlayer.SceneBuilder = StandInScenes.Build;
+        Prepare("crafting", "BindAddress = 127.0.0.1\nPort = 0\n");
         PlayerProgress.Current = null;
-        holder = new GameObject("local.dressmaker.coop");
-        UnityEngine.Object.DontDestroyOnLoad(holder);
-        plugin = holder.AddComponent<CoopPlugin>();
-        SceneManager.LoadScene("PatternCutting");
-        EnginePlayer.Frame();
+        plugin = Launch("PatternCutting");
         GameManager.Instance.activeDress = Build(Dress(90f));
         plugin.ConnectDirect(true, null, Key, "host");
         Until(() => plugin.Work.Connected && plugin.Server != null);
@@ -228,23 +215,10 @@ public sealed class CraftingTests : IDisposable
         return dress;
     }
 
-    static void Until(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            Thread.Sleep(10);
-            EnginePlayer.Frame();
-        }
-    }
-
     public void Dispose()
     {
         partner?.Dispose();
-        UnityEngine.Object.DestroyImmediate(holder);
-        SceneManager.LoadScene("None");
-        EnginePlayer.Frame();
+        Close(plugin);
         foreach (var asset in assets) UnityEngine.Object.DestroyImmediate(asset);
         QuestDefinition.RepeatingQuest = null;
         MannequinDisplayColor.Beige = null;

@@ -2,22 +2,19 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
-using BepInEx;
 using DressmakerCoop;
 using DressmakerCoop.Plugin;
 using Steamworks;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
+using static PluginStage;
 
 // The co-op plugin on the stand-in title screen, driven through its Co-op page and F8 panel.
 [Collection("Engine")]
 public sealed class SessionTests : IDisposable
 {
     CoopPlugin plugin;
-    GameObject holder;
     string root;
     int port;
 
@@ -97,18 +94,15 @@ public sealed class SessionTests : IDisposable
         Start();
         EnginePlayer.Key("F8");
         EnginePlayer.Frame();
-        EnginePlayer.Click("Set up co-op");
-        EnginePlayer.Frame();
-        EnginePlayer.Click("Host");
-        EnginePlayer.Frame();
+        Tap("Set up co-op");
+        Tap("Host");
         Settle(2, "70000");
         Assert.Contains("Enter a port from 1 to 65535.", EnginePlayer.Describe());
         Settle(2, port.ToString());
         Settle(3, "short-key");
         Assert.Contains("The session key needs at least 16 characters", EnginePlayer.Describe());
         Assert.False(plugin.SessionRunning);
-        EnginePlayer.Click("Generate");
-        EnginePlayer.Frame();
+        Tap("Generate");
         EnginePlayer.Click("Save and connect");
         Until(() => plugin.Work.Connected);
         Assert.Equal(24, plugin.DirectKey.Length);
@@ -117,37 +111,28 @@ public sealed class SessionTests : IDisposable
     // Clicks a button of the Co-op page once the page, redrawn twice a second, shows it.
     void Press(string label) => Until(() => EnginePlayer.Click(label));
 
+    void Until(Func<bool> done) => PluginStage.Until(done, detail: () => "; status: " + plugin.Status);
+
     // Types into a field of the settings panel, then presses Save and connect.
     static void Settle(int field, string text)
     {
         EnginePlayer.Field(field, text);
         EnginePlayer.Frame();
-        EnginePlayer.Click("Save and connect");
-        EnginePlayer.Frame();
+        Tap("Save and connect");
         EnginePlayer.Frame();
     }
 
     // As the Launcher does it, with a free loopback port saved in the plugin's settings.
     void Start(bool steam = false)
     {
-        root = Path.Combine(Path.GetTempPath(), "coop-session-" + Guid.NewGuid().ToString("N"));
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        root = Prepare("coop-session", "BindAddress = 127.0.0.1\nPort = " + port + "\n");
         Environment.SetEnvironmentVariable("DRESSMAKER_STEAM_DIR", steam ? Path.Combine(root, "steam") : null);
-        Paths.SetRoot(root);
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, "local.dressmaker.coop.cfg"),
-            "[Session]\nBindAddress = 127.0.0.1\nPort = " + port + "\n");
-        EnginePlayer.DataRoot = Path.Combine(root, "PersistentData");
-        Directory.CreateDirectory(EnginePlayer.DataRoot);
-        EnginePlayer.SceneBuilder = StandInScenes.Build;
         DestroySteamManager();
-        holder = new GameObject("local.dressmaker.coop");
-        UnityEngine.Object.DontDestroyOnLoad(holder);
-        plugin = holder.AddComponent<CoopPlugin>();
-        SceneManager.LoadScene("TitleScreen");
-        EnginePlayer.Frame();
+        plugin = Launch("TitleScreen");
         EnginePlayer.Frame();
     }
 
@@ -157,26 +142,12 @@ public sealed class SessionTests : IDisposable
         if (steam != null) UnityEngine.Object.DestroyImmediate(steam.gameObject);
     }
 
-    void Until(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out; status: " + plugin.Status + "\n" + EnginePlayer.Describe());
-            Thread.Sleep(15);
-            EnginePlayer.Frame();
-        }
-    }
-
     public void Dispose()
     {
         CoopScreen.CloseForProbe();
-        if (holder != null) UnityEngine.Object.DestroyImmediate(holder);
+        if (plugin != null) UnityEngine.Object.DestroyImmediate(plugin.gameObject);
         DestroySteamManager();
-        TitleScreen title = UnityEngine.Object.FindObjectOfType<TitleScreen>();
-        if (title != null) UnityEngine.Object.DestroyImmediate(title.gameObject);
-        EnginePlayer.Frame();
+        Close(null, root);
         Environment.SetEnvironmentVariable("DRESSMAKER_STEAM_DIR", null);
-        try { Directory.Delete(root, true); } catch (IOException) { }
     }
 }
