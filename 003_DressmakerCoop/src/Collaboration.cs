@@ -97,8 +97,6 @@ namespace DressmakerCoop {
             var layout = command.LayoutPatch;
             if (command.Payload != null) {
                 var full = DressWire.Decode(command.Payload);
-                if (full.Panels.Count != wire.Panels.Count || full.Joins.Count != wire.Joins.Count)
-                    throw new InvalidDataException("Dress structure differs from the shared dress");
                 patch = new DressPatch {
                     Accessories = full.Accessories, Fit = true, Bust = full.Bust,
                     Waist = full.Waist, Hips = full.Hips, MannequinColor = full.MannequinColor
