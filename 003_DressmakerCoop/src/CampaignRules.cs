@@ -23,7 +23,6 @@ namespace DressmakerCoop {
             var campaign = state.Campaign;
             if (command.Kind == "campaign_start") {
                 if (campaign != null) return "campaign_exists";
-                if (command.Campaign == null) return "invalid_campaign";
                 state.Campaign = Json.Copy(command.Campaign);
                 return null;
             }
@@ -136,7 +135,6 @@ namespace DressmakerCoop {
                     string.IsNullOrEmpty(command.Target) ? "native_action_failed" : command.Target);
                 return null;
             }
-            if (command.Campaign == null) return "invalid_campaign";
             var sent = Json.Copy(command.Campaign);
             var shape = Shape(state);
             if (sent.Progress != campaign.Progress) campaign.ProgressRevision++;
