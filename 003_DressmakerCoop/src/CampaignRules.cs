@@ -255,10 +255,7 @@ namespace DressmakerCoop {
                     if (link == null) return "not_found";
                     if (campaign.Busy != null) return "campaign_busy";
                     if (command.Total <= link.Credited) return null;
-                    // As in single-player, one payout is at most 100000000 and the rest is not
-                    // paid later.
-                    campaign.Gold = (int)Math.Min(int.MaxValue,
-                        campaign.Gold + Math.Min(command.Total - link.Credited, 100000000L));
+                    campaign.Gold = (int)Math.Min(int.MaxValue, campaign.Gold + command.Total - link.Credited);
                     link.Credited = command.Total;
                     campaign.Revision++;
                     return null;
