@@ -64,7 +64,7 @@ namespace DressmakerCoop {
         }
 
         static void Record(CampaignState campaign, string id, string error) {
-            if (!campaign.Seen.Contains(id)) campaign.Seen.Add(id);
+            campaign.Seen.Add(id);
             campaign.Receipts.Add(new CampaignReceipt { Id = id, Error = error });
         }
 
