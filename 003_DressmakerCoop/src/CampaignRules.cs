@@ -195,8 +195,7 @@ namespace DressmakerCoop {
             if (cost > campaign.Gold) return "not_enough_gold";
             // The roll on the cutting table is the whole stock of its fabric.
             var workbench = state.Garments.Find(g => g.Id == "workbench");
-            var onTable = workbench != null && workbench.Table != null &&
-                "fabric/" + workbench.Table.Fabric == command.Asset;
+            var onTable = workbench != null && "fabric/" + workbench.Table.Fabric == command.Asset;
             if (onTable && workbench.Parts.Any(p => p.Resource == "table" && p.Owner != null))
                 return "fabric_in_use";
             campaign.Gold -= (int)cost;
