@@ -149,7 +149,7 @@ namespace DressmakerCoop {
             if (!Json.Encode(sent.Catalog).SequenceEqual(Json.Encode(campaign.Catalog)))
                 campaign.Catalog = sent.Catalog;
             campaign.Revision++;
-            if (command.ReplaceDress) ReplaceWorkbench(state, Json.Copy(command.WorkingDress));
+            if (command.ReplaceDress) ReplaceWorkbench(state, command.WorkingDress);
             // Players merge a commit into the shop they have open, except one that changes the
             // commission or the dress's make: that one they reload.
             if (Shape(state) != shape) campaign.Epoch++;
