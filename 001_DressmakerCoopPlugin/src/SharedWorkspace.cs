@@ -38,7 +38,7 @@ namespace DressmakerCoop.Plugin
 
         public IEnumerator ReplaceCampaign(PlayerProgress progress)
         {
-            return Install(progress, progress.currentQuestState == null ? null : progress.currentQuestState.dress);
+            return EnterCampaign(progress);
         }
 
         public IEnumerator Leave()
