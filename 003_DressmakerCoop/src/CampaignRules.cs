@@ -153,7 +153,7 @@ namespace DressmakerCoop {
             // Players merge a commit into the shop they have open, except one that changes the
             // commission or the dress's make: that one they reload.
             if (Shape(state) != shape) campaign.Epoch++;
-            if (intent != null && intent.Action == "finish") campaign.Finished++;
+            if (intent.Action == "finish") campaign.Finished++;
             Record(campaign, command.RequestId, null);
             return null;
         }
