@@ -38,8 +38,8 @@ namespace DressmakerCoop
         }
 
         /// <summary>
-        /// Structure only: whether the assets exist is for the game side to check. Null Collar,
-        /// Sleeves and Nodes are allowed.
+        /// Structure only: whether the assets exist is for the game side to check. Null ids and
+        /// Nodes are allowed.
         /// </summary>
         public static void Validate(WireDress w)
         {
