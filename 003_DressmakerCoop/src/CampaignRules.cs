@@ -23,7 +23,6 @@ namespace DressmakerCoop {
             var campaign = state.Campaign;
             if (command.Kind == "campaign_start") {
                 if (campaign != null) return "campaign_exists";
-                if (command.Campaign == null) return "invalid_campaign";
                 state.Campaign = Json.Copy(command.Campaign);
                 return null;
             }
@@ -65,7 +64,7 @@ namespace DressmakerCoop {
         }
 
         static void Record(CampaignState campaign, string id, string error) {
-            if (!campaign.Seen.Contains(id)) campaign.Seen.Add(id);
+            campaign.Seen.Add(id);
             campaign.Receipts.Add(new CampaignReceipt { Id = id, Error = error });
         }
 
@@ -136,7 +135,6 @@ namespace DressmakerCoop {
                     string.IsNullOrEmpty(command.Target) ? "native_action_failed" : command.Target);
                 return null;
             }
-            if (command.Campaign == null) return "invalid_campaign";
             var sent = Json.Copy(command.Campaign);
             var shape = Shape(state);
             if (sent.Progress != campaign.Progress) campaign.ProgressRevision++;
@@ -151,11 +149,11 @@ namespace DressmakerCoop {
             if (!Json.Encode(sent.Catalog).SequenceEqual(Json.Encode(campaign.Catalog)))
                 campaign.Catalog = sent.Catalog;
             campaign.Revision++;
-            if (command.ReplaceDress) ReplaceWorkbench(state, Json.Copy(command.WorkingDress));
+            if (command.ReplaceDress) ReplaceWorkbench(state, command.WorkingDress);
             // Players merge a commit into the shop they have open, except one that changes the
             // commission or the dress's make: that one they reload.
             if (Shape(state) != shape) campaign.Epoch++;
-            if (intent != null && intent.Action == "finish") campaign.Finished++;
+            if (intent.Action == "finish") campaign.Finished++;
             Record(campaign, command.RequestId, null);
             return null;
         }
@@ -197,8 +195,7 @@ namespace DressmakerCoop {
             if (cost > campaign.Gold) return "not_enough_gold";
             // The roll on the cutting table is the whole stock of its fabric.
             var workbench = state.Garments.Find(g => g.Id == "workbench");
-            var onTable = workbench != null && workbench.Table != null &&
-                "fabric/" + workbench.Table.Fabric == command.Asset;
+            var onTable = workbench != null && "fabric/" + workbench.Table.Fabric == command.Asset;
             if (onTable && workbench.Parts.Any(p => p.Resource == "table" && p.Owner != null))
                 return "fabric_in_use";
             campaign.Gold -= (int)cost;
@@ -257,10 +254,7 @@ namespace DressmakerCoop {
                     if (link == null) return "not_found";
                     if (campaign.Busy != null) return "campaign_busy";
                     if (command.Total <= link.Credited) return null;
-                    // As in single-player, one payout is at most 100000000 and the rest is not
-                    // paid later.
-                    campaign.Gold = (int)Math.Min(int.MaxValue,
-                        campaign.Gold + Math.Min(command.Total - link.Credited, 100000000L));
+                    campaign.Gold = (int)Math.Min(int.MaxValue, campaign.Gold + command.Total - link.Credited);
                     link.Credited = command.Total;
                     campaign.Revision++;
                     return null;
