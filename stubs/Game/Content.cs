@@ -40,6 +40,7 @@ public static class StandInContent
     static GarmentComponent Part(GarmentComponent part, string guid, string name, params string[] panels)
     {
         part.variations.Add(new GarmentVariation { panels = new List<string>(panels) });
+        part.prettyName = name;
         return Asset(part, guid, name);
     }
 }

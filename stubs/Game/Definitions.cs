@@ -80,7 +80,7 @@ public class GarmentVariation
 
 public class GarmentComponent : ScriptableEnum
 {
-    [SerializeField] private string prettyName;
+    [SerializeField] internal string prettyName;
     public List<GarmentVariation> variations = new List<GarmentVariation>();
     public List<GarmentComponent> excludedComponents = new List<GarmentComponent>();
 

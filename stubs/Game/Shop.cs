@@ -235,7 +235,7 @@ public class Sketchbook : SingletonBehaviour<Sketchbook>
         {
             _selectedBodice = bodice;
             _selectedBodiceVariant = 0;
-            bodiceName.text = bodice.name;
+            bodiceName.text = bodice.PrettyName;
         }
         else if (part is SkirtDefinition skirt)
         {
