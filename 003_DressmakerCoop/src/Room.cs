@@ -456,7 +456,7 @@ namespace DressmakerCoop {
                                 command.Table.Length > reserve.Quantity + 0.001f)
                                 return "not_enough_fabric";
                             // Keeping the same fabric may only shrink the cut, and the difference
-                            // returns to stock; for example, 3.0 cut to 2.5 restores 0.5.
+                            // is taken from stock; for example, 3.0 cut to 2.5 takes 0.5.
                             // Switching fabric must use the whole remaining roll.
                             if (existing.Table.Fabric == command.Table.Fabric)
                                 reserveDelta = existing.Table.Length -
