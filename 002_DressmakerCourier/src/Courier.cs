@@ -125,9 +125,9 @@ namespace DressmakerCourier
                         // Party is merged in as known, so totals only ever rise and a stale or
                         // missing message cannot lower credited gold.
                         Totals seen = Latest(relay, current, Party);
-                        // The result is kept only if the link is still the one polled; a link
-                        // swapped mid-poll would otherwise get the old link's totals.
-                        lock (gate) { if (link != null && link.Id == current.Id) party = seen; problem = null; }
+                        // The result is kept only if the link and the shop are still the ones
+                        // polled; a link or shop swapped mid-poll would otherwise get the old totals.
+                        lock (gate) { if (link != null && link.Id == current.Id && shopId == shop) party = seen; problem = null; }
                     }
                     // The report is resent at least every five minutes even without change, so a
                     // party that polls later still sees the shop.
