@@ -225,7 +225,9 @@ namespace DressmakerCoop.Plugin {
             while (campaign.MoveNext()) yield return campaign.Current;
             Write(report);
             // Each process waits for the peer's report file, so neither quits while the other
-            // still needs it for marker exchange.
+            // still needs it for marker exchange. The wait has its own 90 seconds, since the
+            // stages before it may have used up the deadline set at scene load.
+            deadline = Time.realtimeSinceStartup + 90;
             while (!File.Exists(Path.Combine(root, peer+"-report.json"))) { Timeout(deadline); yield return null; }
             Debug.Log("COOP_RUNTIME_PASSED "+Role);
             Application.Quit(0);
