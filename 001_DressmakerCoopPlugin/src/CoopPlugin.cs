@@ -503,7 +503,7 @@ namespace DressmakerCoop.Plugin
         {
             // One resume token per worker run, shared by the partner probe and every reconnect
             // attempt below.
-            string resume = Guid.NewGuid().ToString("N"); CampaignStore store = null; Snapshot restore = null; string lost;
+            string resume = Guid.NewGuid().ToString("N"); CampaignStore store = null; Snapshot restore = null; string lost; SessionHost hosted = null;
             try
             {
                 if (mode == "Host")
@@ -527,7 +527,7 @@ namespace DressmakerCoop.Plugin
                 if (mode == "Host")
                 {
                     IPAddress bind = ParseBind(bindText);
-                    host = new SessionHost(bind, port, key, fingerprint, true, Campaign.Credential, restore,
+                    host = hosted = new SessionHost(bind, port, key, fingerprint, true, Campaign.Credential, restore,
                         delegate(Snapshot state) {
                             try { store.Save(state); }
                             catch (Exception exception) { Logger.LogError("Shared checkpoint write failed (HRESULT 0x" + exception.HResult.ToString("x8") + "; details in " + store.ErrorLogPath + "): " + exception); throw; }
@@ -541,7 +541,7 @@ namespace DressmakerCoop.Plugin
                 int delay = 0; bool wasConnected = false;
                 while (!stop.WaitOne(0))
                 {
-                    bool connected = false; string error;
+                    bool connected = false; string error; SessionClient own = null;
                     try
                     {
                         // Reconnecting means the previous connection is dead. Every queued command
@@ -552,7 +552,10 @@ namespace DressmakerCoop.Plugin
                         // player on the host side presents it; a joining player connects without
                         // one. The same resume token is reused across every reconnect of this
                         // worker run.
-                        SessionClient client = new SessionClient(address, port, key, fingerprint, name, mode == "Host" ? Campaign.Credential : null, resume);
+                        SessionClient client = own = new SessionClient(address, port, key, fingerprint, name, mode == "Host" ? Campaign.Credential : null, resume);
+                        // A worker stopped during a slow connect leaves the shared fields to the
+                        // worker that replaced it.
+                        if (stop.WaitOne(0)) return;
                         this.client = client; connected = true; delay = 0;
                         // Bumping generation tells Update on the main thread that a new connection
                         // exists; any value other than the last one it saw triggers the reconnect
@@ -572,8 +575,11 @@ namespace DressmakerCoop.Plugin
                     {
                         // Runs on every exit from the attempt, including the normal return after
                         // Exchange, so the client field never points at a disposed connection and
-                        // the workbench never reports Connected while offline.
-                        SessionClient current = client; client = null; if (current != null) current.Dispose(); projectId = null; Work.Connected = false;
+                        // the workbench never reports Connected while offline. Only this attempt's
+                        // own connection is released: after a restart that did not wait for this
+                        // worker, the field may hold the next worker's.
+                        if (Interlocked.CompareExchange(ref client, null, own) == own) { projectId = null; Work.Connected = false; }
+                        if (own != null) own.Dispose();
                     }
                     // Only rejections from the first handshake end the loop for good; these errors
                     // cannot heal by retrying, so the worker stops instead of hammering the host.
@@ -593,7 +599,8 @@ namespace DressmakerCoop.Plugin
                 }
             }
             catch (Exception exception) { notices.Enqueue("Shared session stopped: " + exception.Message); }
-            finally { SessionHost current = host; host = null; if (current != null) current.Dispose(); Work.Connected = false; }
+            // As above, the host field and Connected are left to the next worker once it holds them.
+            finally { if (Interlocked.CompareExchange(ref host, null, hosted) == hosted && client == null) Work.Connected = false; if (hosted != null) hosted.Dispose(); }
         }
 
         // Only worth the quick connect when the two checkpoints agree on which campaign they
