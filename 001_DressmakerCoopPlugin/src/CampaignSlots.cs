@@ -59,8 +59,8 @@ namespace DressmakerCoop.Plugin {
       if (!File.Exists(store.FilePath)) return null;
       // Pending checkpoint edits are flushed first, so the archive holds the latest state.
       if (plugin.Server != null) plugin.Server.FlushCheckpoint();
-      // Load may return a snapshot with no campaign; the name then reads "0c_empty".
-      CampaignState plaza = store.Load().Campaign;
+      // Load may return no snapshot, or one with no campaign; the name then reads "0c_empty".
+      CampaignState plaza = store.Load()?.Campaign;
       string file = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)
         + "_" + (plaza?.Completed ?? 0) + "c_" + (plaza != null ? plaza.Id.Substring(0, 8) : "empty") + ".save";
       Directory.CreateDirectory(Folder);

@@ -18,14 +18,15 @@ namespace DressmakerCoop.Plugin
         public string ErrorLogPath => FilePath + ".error.log";
 
         /// <summary>
-        /// Null when there is no file. A file that does not decode throws.
+        /// Null when there is no file or it is empty. A file that does not decode throws.
         /// </summary>
         public Snapshot Load()
         {
             lock (gate)
             {
                 if (!File.Exists(FilePath)) return null;
-                return Json.Decode<Snapshot>(File.ReadAllBytes(FilePath));
+                byte[] bytes = File.ReadAllBytes(FilePath);
+                return bytes.Length == 0 ? null : Json.Decode<Snapshot>(bytes);
             }
         }
 

@@ -71,6 +71,20 @@ public sealed class CampaignCopiesAndApiTests : IDisposable
     }
 
     [Fact]
+    public void AnEmptyLiveSaveIsKeptAsEmptyWhenASavedShopIsLoaded()
+    {
+        string saved = Path.Combine(Saves, "campaigns", "20260101-120000_2c_01234567.save");
+        new CampaignStore(saved).Save(Shop(0, 0, 10));
+        File.WriteAllText(Path.Combine(Saves, "campaign.save"), "");
+        Host();
+        Press("Saved shops");
+        Press(CampaignSlots.Describe(saved));
+        Until(() => Current != null);
+        Assert.Equal(Id, Current.Id);
+        Assert.EndsWith("_0c_empty.save", Assert.Single(Directory.GetFiles(Path.Combine(Saves, "campaigns"))));
+    }
+
+    [Fact]
     public void StartingOverIsRefusedWhileThePartnerIsInTheSharedShop()
     {
         string live = Path.Combine(Saves, "campaign.save");
