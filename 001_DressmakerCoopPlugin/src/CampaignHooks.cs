@@ -300,8 +300,8 @@ namespace DressmakerCoop.Plugin
             __result = Path.GetFullPath(Path.Combine(root, value));
             // GetFullPath resolves ".." segments, so a relative value such as "..\x" can land
             // outside root. Throwing here stops the write rather than letting it leave the co-op
-            // folder.
-            if (!__result.StartsWith(root + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase))
+            // folder; the root itself, asked for with an empty value, stays inside.
+            if (__result != root && !__result.StartsWith(root + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("Native cache path escaped the co-op folder");
             }

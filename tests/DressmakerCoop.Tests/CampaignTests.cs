@@ -73,6 +73,7 @@ namespace DressmakerCoop.Tests
             Assert.NotSame(own, PlayerProgress.Current);
             CampaignCodec.RequireCampaign(PlayerProgress.Current);
             Assert.Equal(100, PlayerProgress.Current.gold);
+            Assert.Equal(Path.GetFullPath(Path.Combine(Paths.ConfigPath, "DressmakerCoop", "native-cache")), FileSystem.GetAbsolutePath(""));
 
             Choose("Return to my personal shop");
             Until(() => !plugin.Work.Profile.Active);
