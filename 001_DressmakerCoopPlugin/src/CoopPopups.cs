@@ -15,7 +15,7 @@ namespace DressmakerCoop.Plugin {
     static string requestId, pendingId;
     static string lastCampaignError, lastWorkError;
     static float screenQuietUntil;
-    static bool takeoverDeclined;
+    static bool takeoverDeclined, pendingAlone;
 
     internal static void Tick(CoopPlugin plugin) {
       if (!CoopUi.Ready || RuntimeCheck.Enabled) return;
@@ -43,10 +43,11 @@ namespace DressmakerCoop.Plugin {
       CampaignIntent waiting = here && state != null ? state.Queue.FirstOrDefault(i =>
         i.Awaiting && i.Player == plugin.Work.PlayerId) : null;
       if (waiting == null) { Destroy(ref pending); pendingId = null; }
-      else if (waiting.Id != pendingId || (pending == null && campaign.PlayerCount < 2)) {
+      else if (waiting.Id != pendingId || ((pending == null || !pendingAlone) && campaign.PlayerCount < 2)) {
         Destroy(ref pending);
         string id = pendingId = waiting.Id;
-        pending = campaign.PlayerCount < 2
+        pendingAlone = campaign.PlayerCount < 2;
+        pending = pendingAlone
           ? CoopUi.Popup("Your partner left before answering: " + CampaignSession.Describe(waiting) + ".",
               CoopUi.Choice("Do it anyway", () => campaign.Respond(id, true)),
               CoopUi.Choice("Cancel", () => campaign.Respond(id, false)))

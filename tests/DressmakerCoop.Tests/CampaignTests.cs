@@ -153,6 +153,19 @@ namespace DressmakerCoop.Tests
         }
 
         [Fact]
+        public void OwnRequestStillWaitingWhenThePartnerLeavesMayBeDoneAnyway()
+        {
+            Host(Saved(p => p.activeCommissions.Add(new QuestState { questDefinition = quest }), dress: Dress(true)));
+            GameManager.Instance.SetScene(GameManager.Scene.Photo, false);
+            Press("Submit");
+            Until(() => EnginePlayer.Describe().Contains("Waiting for your partner to approve"));
+            partner.Dispose();
+            partner = null;
+            Press("Do it anyway");
+            Until(() => plugin.Campaign.Current.Completed == 1);
+        }
+
+        [Fact]
         public void PartnersRequestAsksForApprovalAndTheAnswerReachesTheHost()
         {
             JoinRawHost(Saved());
