@@ -581,6 +581,8 @@ namespace DressmakerCoop.Plugin
                         if (Interlocked.CompareExchange(ref client, null, own) == own) { projectId = null; Work.Connected = false; }
                         if (own != null) own.Dispose();
                     }
+                    // A stopped worker's failure does not reach the status either; the next worker owns it.
+                    if (stop.WaitOne(0)) return;
                     // Only rejections from the first handshake end the loop for good; these errors
                     // cannot heal by retrying, so the worker stops instead of hammering the host.
                     // A connection that was up and then fails always retries.
