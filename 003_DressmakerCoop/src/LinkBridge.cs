@@ -72,10 +72,10 @@ namespace DressmakerCoop
 			if (Interlocked.Exchange(ref closed, 1) != 0) return;
 			try { local.Close(); } catch (Exception) { }
 			try { link.Close(); } catch (Exception) { }
-			var fell = Closed;
+			var handler = Closed;
 			// A copy of the handler is invoked so a concurrent unsubscribe cannot null it between
 			// the check and the call; handler exceptions are swallowed.
-			if (fell != null) { try { fell(); } catch (Exception) { } }
+			if (handler != null) { try { handler(); } catch (Exception) { } }
 		}
 	}
 }

@@ -202,8 +202,7 @@ namespace DressmakerCoop {
                 // Each released part bumps both its own and its garment's revision, so pending
                 // commands carrying the old revision go stale.
                 foreach (var garment in state.Garments.Where(g => g.Cooperative)) {
-                    var parts = garment.Parts;
-                    foreach (var part in parts.Where(p => p.Owner == player)) {
+                    foreach (var part in garment.Parts.Where(p => p.Owner == player)) {
                         part.Owner = null;
                         part.Token = null;
                         part.Revision++;

@@ -27,7 +27,7 @@ namespace DressmakerCoop
         /// Sent ahead of the nonce in both directions so that a peer which is not speaking this
         /// protocol fails at once instead of being read as a nonce.
         /// </summary>
-        static readonly byte[] Magic = System.Text.Encoding.ASCII.GetBytes("DMC1");
+        static readonly byte[] Magic = Encoding.ASCII.GetBytes("DMC1");
         /// <summary>
         /// Cache keyed by the raw session key text, so each distinct key pays the slow derivation
         /// once per process and stays held afterwards.

@@ -219,7 +219,7 @@ namespace DressmakerCoop
 
     public sealed class SessionClient : IDisposable
     {
-        readonly System.Net.Sockets.TcpClient client;
+        readonly TcpClient client;
         SecureChannel channel;
         /// <summary>
         /// Numbers only state-changing commands, starting at 1. It is read and advanced only under
@@ -231,7 +231,7 @@ namespace DressmakerCoop
 
         public SessionClient(string host, int port, string key, string build, string name, string hostCredential = null, string resume = null)
         {
-            client = new System.Net.Sockets.TcpClient();
+            client = new TcpClient();
             try
             {
                 var connecting = client.BeginConnect(host, port, null, null);
@@ -265,13 +265,13 @@ namespace DressmakerCoop
 
         // Every command is written before any reply is read, so a group costs
         // one crossing instead of one per command.
-        public Reply[] SendBatch(System.Collections.Generic.IList<Message> commands)
+        public Reply[] SendBatch(IList<Message> commands)
         {
             lock (client)
             {
                 foreach (var command in commands)
                     if (command.Kind != "snapshot" && command.Kind != "presence") command.Sequence = ++sequence;
-                var welcome = new Reply[commands.Count];
+                var replies = new Reply[commands.Count];
                 try
                 {
                     // Writing on another thread is not optional. TCP blocks a
@@ -286,17 +286,17 @@ namespace DressmakerCoop
                         }
                         catch { client.Close(); throw; }   // release the reader too
                     });
-                    for (var i = 0; i < welcome.Length; i++)
+                    for (var i = 0; i < replies.Length; i++)
                     {
-                        welcome[i] = channel.Read<Reply>();
+                        replies[i] = channel.Read<Reply>();
                         // Restored in arrival order, so each partial state is filled from the one
                         // just before it.
-                        Restore(welcome[i]);
+                        Restore(replies[i]);
                     }
                     // Rethrows a write failure that happened after all the replies had already
                     // arrived.
                     writer.Wait();
-                    return welcome;
+                    return replies;
                 }
                 catch { client.Close(); throw; }
             }
