@@ -68,7 +68,7 @@ namespace DressmakerCourier
         LinkCode probe;
         Action<Totals, string> probeDone;
 
-        public void Main()
+        public void RunPending()
         {
             Action work;
             lock (gate) { work = pending; pending = null; }
@@ -90,11 +90,11 @@ namespace DressmakerCourier
                 string shop;
                 int done;
                 LinkCode checking;
-                Action<Totals, string> checked_;
+                Action<Totals, string> checkDone;
                 lock (gate)
                 {
                     current = link; shop = shopId; done = dresses;
-                    checking = probe; checked_ = probeDone; probe = null; probeDone = null;
+                    checking = probe; checkDone = probeDone; probe = null; probeDone = null;
                 }
                 if (checking != null)
                 {
@@ -104,9 +104,9 @@ namespace DressmakerCourier
                     lock (gate)
                     {
                         var previous = pending;
-                        // Any callback still waiting is chained in front of this one, so Main runs
-                        // both on the game thread instead of losing one.
-                        pending = () => { if (previous != null) previous(); checked_(found, error); };
+                        // Any callback still waiting is chained in front of this one, so RunPending
+                        // runs both on the game thread instead of losing one.
+                        pending = () => { if (previous != null) previous(); checkDone(found, error); };
                     }
                 }
 

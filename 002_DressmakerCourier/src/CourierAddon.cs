@@ -73,12 +73,12 @@ namespace DressmakerCourier
             Logger.LogInfo("Courier 0.9.1: " +
                 (coopTooOld ? "Dressmaker Co-op is too old; update it to 0.9 or later"
                 : coopPresent ? "co-op and single-player shops" : "single-player shop"));
-            var relay = new Thread(() =>
+            var healthCheck = new Thread(() =>
             {
                 try { Http.Send("GET", Courier.Server + "/v1/health", null); Logger.LogInfo("Courier: the relay is reachable."); }
                 catch (Exception error) { Logger.LogWarning("Courier: the relay is not reachable from the game: " + error.Message); }
             }) { IsBackground = true, Name = "DressmakerCourier.Check" };
-            relay.Start();
+            healthCheck.Start();
         }
 
         void OnDestroy()
@@ -114,9 +114,9 @@ namespace DressmakerCourier
 
         void Update()
         {
-            courier.Main();
-            // Courier.Main runs every frame so probe callbacks reach the game promptly, while Tick
-            // is throttled to once a second.
+            courier.RunPending();
+            // Courier.RunPending runs every frame so probe callbacks reach the game promptly, while
+            // Tick is throttled to once a second.
             if (Time.unscaledTime < nextUpdate) return;
             nextUpdate = Time.unscaledTime + 1f;
             try { Tick(); }
@@ -170,18 +170,18 @@ namespace DressmakerCourier
             lastCreditedSeen = -1;
             if (!SoloReady) { courier.Use(null, null, 0); return; }
             courier.Use(LinkCode.Parse(solo.Code), solo.ShopId, solo.Dresses);
-            Totals total2 = courier.Party;
-            if (total2 != null && solo.Code != null && total2.Gold > solo.Credited)
+            Totals partyTotals = courier.Party;
+            if (partyTotals != null && solo.Code != null && partyTotals.Gold > solo.Credited)
             {
                 // earned is what the party sent beyond the last credit, for example a total of
                 // 1500 after 1200 was credited gives 300.
-                long earned = total2.Gold - solo.Credited;
+                long earned = partyTotals.Gold - solo.Credited;
                 // The game takes an int, so a single payout is capped at 100000000; the remainder
                 // is not paid later because Credited moves to the full total.
-                GameManager.Instance.AddGold((int)Math.Min(earned, (long)100000000));
+                GameManager.Instance.AddGold((int)Math.Min(earned, 100000000));
                 // Credited is saved straight after the payout so a restart does not pay the same
                 // gold again.
-                solo.Credited = total2.Gold;
+                solo.Credited = partyTotals.Gold;
                 SaveSolo();
                 Notify("The party sent " + earned + " gold home from the Sword Coast.");
             }
@@ -246,7 +246,7 @@ namespace DressmakerCourier
         {
             // The interface is scaled by screen height relative to 900 pixels, clamped between 1x
             // and 3x, and the width is divided back so placement stays right-aligned.
-            float scale = Mathf.Clamp((float)Screen.height / 900f, 1f, 3f);
+            float scale = Mathf.Clamp(Screen.height / 900f, 1f, 3f);
             Matrix4x4 old = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             float wide = Screen.width / scale;

@@ -15,7 +15,7 @@ namespace DressmakerCourier
         public const string Shop = "shop";
 
         /// <summary>
-        /// Version defaults to 1 and nothing in the shown code reads it.
+        /// Version defaults to 1, and nothing here reads it.
         /// </summary>
         [DataMember] public int Version = 1;
         [DataMember] public string From;
