@@ -235,10 +235,10 @@ namespace DressmakerCoop.Plugin
                 // Any activity resets the count, so a brief gap between lines does not end the
                 // wait.
                 while (quiet < 5) {
-                    var renderedRunner = (Yarn.Unity.DialogueRunner)
+                    var runner = (Yarn.Unity.DialogueRunner)
                         AccessTools.Field(typeof(FrontDesk), "dialogueRunner")
                         .GetValue(Desk());
-                    quiet = !Desk().IsPresenting && !renderedRunner.IsDialogueRunning
+                    quiet = !Desk().IsPresenting && !runner.IsDialogueRunning
                         ? quiet + 1 : 0;
                     if (Time.realtimeSinceStartup > timeout)
                         throw new TimeoutException("Shared conversation timed out");
@@ -569,7 +569,7 @@ namespace DressmakerCoop.Plugin
                 width, Math.Min(height, Screen.height - 24));
             // GUI.enabled is global, so the caller's value is saved and restored after the window
             // is drawn.
-            bool locked = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             GUI.enabled = campaign.Current.Busy != null;
             GUILayout.BeginArea(ConversationRect, GUI.skin.box);
             GUILayout.Label(DisplayText(p.Speaker), speaker);
@@ -582,7 +582,7 @@ namespace DressmakerCoop.Plugin
                         GUILayout.MinHeight(36))) Control(campaign, "option", i);
             }
             GUILayout.EndArea();
-            GUI.enabled = locked;
+            GUI.enabled = wasEnabled;
         }
 
         internal static string DisplayText(string text) {

@@ -451,7 +451,7 @@ namespace DressmakerCoop.Plugin
             // The bridge uses its own port, three above the session's test port, so it does not
             // collide with the running session. The variable must hold an integer or int.Parse
             // throws.
-            ushort child = (ushort)(int.Parse(Environment.GetEnvironmentVariable("DRESSMAKER_COOP_TEST_PORT")) + 3);
+            ushort bridgePort = (ushort)(int.Parse(Environment.GetEnvironmentVariable("DRESSMAKER_COOP_TEST_PORT")) + 3);
             if (role == "host")
             {
                 var echo = new TcpListener(IPAddress.Loopback, 0);
@@ -462,7 +462,7 @@ namespace DressmakerCoop.Plugin
                 var echoThread = new Thread(() => { try { using (var c = echo.AcceptTcpClient()) { var s = c.GetStream(); byte[] b = new byte[16384]; int n; while ((n = s.Read(b, 0, b.Length)) > 0) s.Write(b, 0, n); } } catch (Exception) { } })
                     { IsBackground = true };
                 echoThread.Start();
-                plugin.Steam.ListenForTest(child, () => ((IPEndPoint)echo.LocalEndpoint).Port);
+                plugin.Steam.ListenForTest(bridgePort, () => ((IPEndPoint)echo.LocalEndpoint).Port);
                 File.WriteAllText(Path.Combine(root, "host-steam-listening.done"), "ok");
                 while (!File.Exists(Path.Combine(root, "client-steam.done"))) { TimeLimit(deadline, campaign); yield return null; }
                 // The echo is stopped only after the guest has finished its round trip. After that
@@ -479,7 +479,7 @@ namespace DressmakerCoop.Plugin
             else
             {
                 while (!File.Exists(Path.Combine(root, "host-steam-listening.done"))) { TimeLimit(deadline, campaign); yield return null; }
-                int local = plugin.Steam.ConnectForTest(child);
+                int local = plugin.Steam.ConnectForTest(bridgePort);
                 // A fixed seed of 7 makes the payload the same on every run. The comparison only
                 // needs it to be non-trivial.
                 byte[] sent = new byte[300 * 1024]; new System.Random(7).NextBytes(sent);

@@ -60,9 +60,9 @@ namespace DressmakerCoop.Plugin {
       // Pending checkpoint edits are flushed first, so the archive holds the latest state.
       if (plugin.Server != null) plugin.Server.FlushCheckpoint();
       // Load may return no snapshot, or one with no campaign; the name then reads "0c_empty".
-      CampaignState plaza = store.Load()?.Campaign;
+      CampaignState live = store.Load()?.Campaign;
       string file = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)
-        + "_" + (plaza?.Completed ?? 0) + "c_" + (plaza != null ? plaza.Id.Substring(0, 8) : "empty") + ".save";
+        + "_" + (live?.Completed ?? 0) + "c_" + (live != null ? live.Id.Substring(0, 8) : "empty") + ".save";
       Directory.CreateDirectory(Folder);
       string path = Path.Combine(Folder, file);
       // File.Move fails if a file with this name already exists, so two archives in the same

@@ -162,16 +162,16 @@ namespace DressmakerCoop.Plugin
                 // variable is missing, the parse throws and startup fails here.
                 port = int.Parse(Environment.GetEnvironmentVariable("DRESSMAKER_COOP_TEST_PORT"));
                 // A joining test client may be given a separate port to reach the host on.
-                string relay = Environment.GetEnvironmentVariable("DRESSMAKER_COOP_TEST_JOIN_PORT");
-                if (RuntimeCheck.Role == "client" && mode == "Join" && !string.IsNullOrEmpty(relay))
-                    port = int.Parse(relay);
+                string joinPort = Environment.GetEnvironmentVariable("DRESSMAKER_COOP_TEST_JOIN_PORT");
+                if (RuntimeCheck.Role == "client" && mode == "Join" && !string.IsNullOrEmpty(joinPort))
+                    port = int.Parse(joinPort);
                 key = "isolated-runtime-check-key";
                 name = RuntimeCheck.Role;
             }
             else if (mode == "Steam")
             {
-                SteamPlan link = steamPlan;
-                if (link == null)
+                SteamPlan plan = steamPlan;
+                if (plan == null)
                 {
                     // Park in Steam mode until the player chooses to host or join; simple couples
                     // should not need to think about ports, keys, IPs or firewalls.
@@ -181,13 +181,13 @@ namespace DressmakerCoop.Plugin
                         : "Start Dressmaker from Steam to play together with a friend.";
                     return;
                 }
-                mode = link.Host ? "Host" : "Join";
+                mode = plan.Host ? "Host" : "Join";
                 bind = address = "127.0.0.1";
                 // The Steam host listens on a free loopback port; Steam carries the traffic, so
                 // the real port is reported to the lobby later through the callback in
                 // OpenSteamLobby.
-                port = link.Host ? 0 : link.Port;
-                key = link.Key;
+                port = plan.Host ? 0 : plan.Port;
+                key = plan.Key;
                 string persona = Steam.Persona;
                 if (!string.IsNullOrEmpty(persona))
                     name = persona.Length > 32 ? persona.Substring(0, 32) : persona;

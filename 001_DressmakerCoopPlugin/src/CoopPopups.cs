@@ -77,9 +77,9 @@ namespace DressmakerCoop.Plugin {
       // The host's presented screen. Reshown only for a genuinely new screen, and not shortly
       // after this client dismisses one - with latency it could otherwise flash back.
       CampaignPresentation shown = state == null ? null : state.Presentation;
-      bool wanted2 = here && !campaign.IsHost && shown != null && shown.Active && shown.Modal;
+      bool showScreen = here && !campaign.IsHost && shown != null && shown.Active && shown.Modal;
       // Reset to -1 so the next screen shown is treated as new whatever its revision.
-      if (!wanted2) { Destroy(ref screen); screenRevision = -1; return; }
+      if (!showScreen) { Destroy(ref screen); screenRevision = -1; return; }
       // For 1.5 seconds after answering, the same revision is not reopened while the host
       // processes the answer.
       if (screen == null && shown.Revision == screenRevision && Time.realtimeSinceStartup < screenQuietUntil)

@@ -178,21 +178,21 @@ internal static class GuestConversation
             AccessTools.Method(typeof(FrontDesk), "SetAllNavigationButtonsEnabled").Invoke(desk, new object[] { false });
         }
         // A panel the guest never used is still switched off, and its parents may be too.
-        var guest = Field<Image>(presenter, "characterSprite");
-        if (guest != null && !guest.gameObject.activeInHierarchy)
+        var portrait = Field<Image>(presenter, "characterSprite");
+        if (portrait != null && !portrait.gameObject.activeInHierarchy)
         {
             // The IsChildOf check guarantees that walking up parents reaches desk.transform. The
             // loop switches on every ancestor below the desk but not the desk itself.
-            if (guest.transform.IsChildOf(desk.transform))
+            if (portrait.transform.IsChildOf(desk.transform))
             {
-                for (var t = guest.transform; t != desk.transform; t = t.parent)
+                for (var t = portrait.transform; t != desk.transform; t = t.parent)
                 {
                     t.gameObject.SetActive(true);
                 }
             }
             else
             {
-                guest.gameObject.SetActive(true);
+                portrait.gameObject.SetActive(true);
             }
         }
         var holder = AccessTools.Field(typeof(FrontDesk), "dialogueHolder").GetValue(desk) as GameObject;
@@ -224,12 +224,12 @@ internal static class GuestConversation
             }
         }
         var shown = AccessTools.Field(typeof(DialoguePresenter), "currentCharacter").GetValue(presenter) as CharacterDefinition;
-        if (shown != null && guest != null)
+        if (shown != null && portrait != null)
         {
             var sprite = SpriteOf(shown, presentation.Portrait);
-            if (sprite != null && guest.sprite != sprite)
+            if (sprite != null && portrait.sprite != sprite)
             {
-                guest.sprite = sprite;
+                portrait.sprite = sprite;
             }
             // The entrance runs once per arrival; a hidden portrait is made transparent
             // so that it can run again.
@@ -238,11 +238,11 @@ internal static class GuestConversation
                 entered = true;
                 presenter.ShowCharacterEntrance(null);
             }
-            else if (!presentation.Shown && guest.color.a > 0f)
+            else if (!presentation.Shown && portrait.color.a > 0f)
             {
-                var transparent = guest.color;
+                var transparent = portrait.color;
                 transparent.a = 0f;
-                guest.color = transparent;
+                portrait.color = transparent;
                 entered = false;
             }
         }

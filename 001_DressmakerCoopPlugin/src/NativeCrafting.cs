@@ -330,17 +330,17 @@ namespace DressmakerCoop.Plugin
                         if (shift > 0)
                         {
                             SingletonBehaviour<CuttingRoom>.Instance.PanRight(1.2f);
-                            float start = Time.time + 1.5f;
-                            while (Time.time < start) { Guard(Deadline); yield return null; }
+                            float until = Time.time + 1.5f;
+                            while (Time.time < until) { Guard(Deadline); yield return null; }
                         }
                         plugin.Work.Begin("native-layout", new[] { "panel/" + i }, panel, () =>
                         {
                             panel.ShowRepresentation3D(false, false, false);
                             // The panel is rotated so that its ideal grain direction points along
                             // the x axis.
-                            Vector3 localGrain = panel.WorldObj.transform.TransformVector(panel.idealGrainDirection);
-                            if (localGrain.sqrMagnitude > 0.00001f)
-                                panel.WorldObj.transform.rotation = Quaternion.AngleAxis(-Mathf.Atan2(localGrain.y, localGrain.x) * Mathf.Rad2Deg,
+                            Vector3 worldGrain = panel.WorldObj.transform.TransformVector(panel.idealGrainDirection);
+                            if (worldGrain.sqrMagnitude > 0.00001f)
+                                panel.WorldObj.transform.rotation = Quaternion.AngleAxis(-Mathf.Atan2(worldGrain.y, worldGrain.x) * Mathf.Rad2Deg,
                                     Vector3.forward) * panel.WorldObj.transform.rotation;
                             Rect place = (Rect)AccessTools.Property(typeof(CuttingRoom), "FabricRect").GetValue(SingletonBehaviour<CuttingRoom>.Instance, null);
                             // The search tries a 99 by 29 grid inside the fabric rectangle.

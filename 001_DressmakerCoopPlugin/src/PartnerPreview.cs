@@ -50,7 +50,7 @@ namespace DressmakerCoop.Plugin
         {
             Loading = true;
             Exception error = null;
-            IEnumerator resources = null;
+            IEnumerator loading = null;
             try
             {
                 var state = DressCodec.Restore(payload);
@@ -62,27 +62,27 @@ namespace DressmakerCoop.Plugin
                 // installed, so loading would misalign joins.
                 if (model.panelJoins.Count != state.joinStates.Count)
                     throw new InvalidDataException("Seam count differs from installed patterns");
-                resources = model.LoadDresStateAsync();
+                loading = model.LoadDresStateAsync();
             }
             catch (Exception ex) { error = ex; }
 
             // The enumerator is stepped by hand because a yield cannot sit inside a try with a
             // catch; each MoveNext is wrapped so a failure during async loading is recorded
             // instead of escaping the coroutine.
-            while (error == null && resources != null)
+            while (error == null && loading != null)
             {
                 bool next;
                 object current = null;
                 try
                 {
-                    next = resources.MoveNext();
-                    if (next) current = resources.Current;
+                    next = loading.MoveNext();
+                    if (next) current = loading.Current;
                 }
                 catch (Exception ex) { error = ex; break; }
                 if (!next) break;
                 yield return current;
             }
-            if (resources is IDisposable) ((IDisposable)resources).Dispose();
+            if (loading is IDisposable) ((IDisposable)loading).Dispose();
 
             if (error == null)
             {

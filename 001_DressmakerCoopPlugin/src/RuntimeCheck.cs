@@ -351,11 +351,11 @@ namespace DressmakerCoop.Plugin {
                     // shifted, through the native state-restore/Init path.
                     int before = model.AccessoryItems.Count;
                     if (Role=="host") work.Begin("decorating", new[]{"decor"}, null, delegate {
-                        WireDress grow = DressCodec.Wire(model.state);
-                        WireAccessory copy = Json.Copy(grow.Accessories[simple[0]]);
+                        WireDress wire = DressCodec.Wire(model.state);
+                        WireAccessory copy = Json.Copy(wire.Accessories[simple[0]]);
                         copy.Position = new WireVector { X = copy.Position.X + .02f, Y = copy.Position.Y, Z = copy.Position.Z };
-                        grow.Accessories.Add(copy);
-                        AccessoryItemState extra = DressCodec.Restore(DressWire.Encode(grow)).accessoryStates.Last();
+                        wire.Accessories.Add(copy);
+                        AccessoryItemState extra = DressCodec.Restore(DressWire.Encode(wire)).accessoryStates.Last();
                         AccessoryItem item = Object.Instantiate(extra.definition.prefab);
                         item.transform.SetParent(Framework.SingletonBehaviour<MannequinScene>.Instance.mannequin.transform, false);
                         item.transform.localPosition = extra.placedPos;
@@ -836,16 +836,16 @@ namespace DressmakerCoop.Plugin {
             Debug.Log("COOP_TEST_STAGE partner finishes the sewing");
             GameObject finishPrompt = (GameObject)AccessTools.Field(typeof(MannequinScene), "finishDressPrompt").GetValue(Framework.SingletonBehaviour<MannequinScene>.Instance);
             if (Role=="host") {
-                Dress blocked = manager.activeDress;
+                Dress dress = manager.activeDress;
                 // The finishing job locks every panel and every seam. No partner edit can
                 // interleave while every piece is placed and every join is stitched.
-                string[] finishResources = blocked.PanelPieces.Select((p,i) => "panel/"+i).Concat(blocked.panelJoins.Select((j,i) => "seam/"+i)).ToArray();
+                string[] finishResources = dress.PanelPieces.Select((p,i) => "panel/"+i).Concat(dress.panelJoins.Select((j,i) => "seam/"+i)).ToArray();
                 while (!File.Exists(Path.Combine(root, "client-at-mannequin.done"))) { Timeout(deadline); yield return null; }
                 work.Begin("finishing", finishResources, null, delegate {
                     // Only pieces not yet on the mannequin are shown there. The piece placed
                     // earlier stays as it is.
-                    foreach (PatternPanel p in blocked.PanelPieces) if (!p.state.placedOnMannequin) p.ShowRepresentationMannequin(false);
-                    foreach (PanelJoin j in blocked.panelJoins) j.state.hasBeenStitched = true;
+                    foreach (PatternPanel p in dress.PanelPieces) if (!p.state.placedOnMannequin) p.ShowRepresentationMannequin(false);
+                    foreach (PanelJoin j in dress.panelJoins) j.state.hasBeenStitched = true;
                     manager.CheckDressCompletion();
                     work.End("finishing"); });
                 while (!work.Idle || work.HeldJobs!=0 || DressWire.Decode(work.Current.Payload).Joins.Any(j => !j.Stitched)) { Timeout(deadline); yield return null; }

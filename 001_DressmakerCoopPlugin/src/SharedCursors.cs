@@ -190,10 +190,10 @@ namespace DressmakerCoop.Plugin {
 					bool body = row >= 2 && row < 29 && column >= 2 && column <= 2 + row * 0.7f;
 					bool stem = row >= 19 && row <= 35 && column >= 10 && column <= 16;
 					bool fill = row >= 5 && row < 25 && column >= 5 && column < row * 0.7f - 1 || row >= 23 && row <= 32 && column >= 13 && column <= 14;
-					bool mask = column == 2 || row == 2 || body && column > 1 + row * 0.7f || stem && (column == 10 || column == 16 || row == 35);
+					bool edge = column == 2 || row == 2 || body && column > 1 + row * 0.7f || stem && (column == 10 || column == 16 || row == 35);
 					// SetPixel's Y grows upward, so 37 - row puts row 0 at the top and the tip
 					// points up and to the left.
-					texture.SetPixel(column, 37 - row, !body && !stem ? Color.clear : fill ? Color.white : mask ? new Color(0.05f, 0.05f, 0.1f) : outline);
+					texture.SetPixel(column, 37 - row, !body && !stem ? Color.clear : fill ? Color.white : edge ? new Color(0.05f, 0.05f, 0.1f) : outline);
 				}
 			texture.Apply(); return texture;
 		}
