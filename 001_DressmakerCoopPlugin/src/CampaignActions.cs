@@ -133,7 +133,7 @@ namespace DressmakerCoop.Plugin
                     throw new InvalidOperationException("Commission is unavailable");
                 PlayerProgress.Current.SwitchActiveCommission(intent.Index);
             } else if (intent.Action == "free") {
-                Framework.SingletonBehaviour<Sketchbook>.Instance
+                SingletonBehaviour<Sketchbook>.Instance
                     .CreateNewNonCommissionedQuest();
             } else if (intent.Action == "design") {
                 Draft(intent.Design);
@@ -441,9 +441,9 @@ namespace DressmakerCoop.Plugin
                 if (!instance.gameObject.scene.IsValid() ||
                     !instance.gameObject.activeInHierarchy ||
                     (type == typeof(KnighthoodScene) &&
-                     !((KnighthoodScene)(object)instance).IsOpen) ||
+                     !((KnighthoodScene)instance).IsOpen) ||
                     (type == typeof(GossipReport) &&
-                     (((GossipReport)(object)instance).Definition == null ||
+                     (((GossipReport)instance).Definition == null ||
                       ((Yarn.Unity.DialogueRunner)AccessTools.Field(
                         type, "dialogueRunner").GetValue(instance)).IsDialogueRunning)))
                     continue;

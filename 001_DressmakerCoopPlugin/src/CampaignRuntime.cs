@@ -802,7 +802,7 @@ namespace DressmakerCoop.Plugin
                 // A short stand-off lets the host's stale CloseScene retries
                 // conclude before the gear turn is sent, so a delayed close is
                 // not mistaken for closing the mirrored room.
-                yield return new UnityEngine.WaitForSecondsRealtime(.5f);
+                yield return new WaitForSecondsRealtime(.5f);
                 AccessTools.Method(typeof(Gear), "ApplyValue").Invoke(bust, new object[] { .3125f });
             }
             else

@@ -245,7 +245,7 @@ namespace DressmakerCoop.Plugin
                 // changes, and both must match for a connection.
                 if (fingerprint == null)
                     using (var sha = SHA256.Create())
-                    using (var file = File.OpenRead(typeof(global::Dress).Assembly.Location))
+                    using (var file = File.OpenRead(typeof(Dress).Assembly.Location))
                         fingerprint = "shared-campaign-v6-steam/" + BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
                 return fingerprint;
             }
@@ -434,9 +434,7 @@ namespace DressmakerCoop.Plugin
                         // The version that was not chosen is kept before live.Save overwrites the
                         // checkpoint, so both sides of the conflict survive.
                         Campaign.Slots.Keep(ReferenceEquals(state, copy) ? active : copy, "conflict");
-                        notice = "This campaign was played separately on both PCs after a host change. "
-                            + "Continuing the version played most recently; the other version is kept "
-                            + "under Saved campaigns as a conflicting copy.";
+                        notice = CampaignSession.DivergedNotice;
                     }
                 }
                 CampaignCopies.Fork(state.Campaign);

@@ -94,7 +94,7 @@ internal static class GuestConversation
 
     private static T Field<T>(DialoguePresenter presenter, string name) where T : class
     {
-        return AccessTools.Field(typeof(DialoguePresenter), name).GetValue((object)presenter) as T;
+        return AccessTools.Field(typeof(DialoguePresenter), name).GetValue(presenter) as T;
     }
 
     internal static void Tick(CoopPlugin plugin, CampaignSession campaign)
@@ -220,7 +220,7 @@ internal static class GuestConversation
             var character = Framework.ScriptableEnum.GetValueFromGUID(presentation.Character) as CharacterDefinition;
             if (character != null)
             {
-                presenter.SetCharacter(character, default(QuestDefinition.QuestOutcome?));
+                presenter.SetCharacter(character, null);
             }
         }
         var shown = AccessTools.Field(typeof(DialoguePresenter), "currentCharacter").GetValue(presenter) as CharacterDefinition;

@@ -863,7 +863,7 @@ namespace DressmakerCoop.Plugin {
             // Save is invoked with a null argument. The bytes are then compared with the snapshot
             // taken on joining. Any write that reaches the personal profile while the shared
             // profile is active fails the test.
-            var save = AccessTools.Method(typeof(PlayerProgress), "Save"); save.Invoke(null, new object[] { null });
+            AccessTools.Method(typeof(PlayerProgress), "Save").Invoke(null, new object[] { null });
             Require(File.ReadAllBytes(profilePath).SequenceEqual(ownPlayerSave), "Shared editing cannot write into the personal player save");
             // Leaving must restore both the personal PlayerProgress object and the personal dress,
             // byte for byte in codec form, as captured when the shared stage began.

@@ -542,7 +542,7 @@ namespace DressmakerCoop.Plugin
                     + " jobs=" + string.Join(",", jobs.Select(j => j.Kind + (j.Finished ? "*" : "") + (j.Sending ? "~" : "")).ToArray())
                     + " pending=" + pending
                     + " requested=" + string.Join(",", requested.ToArray())
-                    + " busy=" + (plugin.Campaign.Current == null ? (object)"-" : plugin.Campaign.Current.Busy)
+                    + " busy=" + (plugin.Campaign.Current == null ? "-" : plugin.Campaign.Current.Busy)
                     + " locks=" + locks
                     + " error=" + Error);
             }
@@ -891,11 +891,11 @@ namespace DressmakerCoop.Plugin
                 {
                     // The length is kept at 0.001 or more so a roll cut down to nothing is still
                     // reported.
-                    return new CuttingTable { Fabric = ((ScriptableEnum)discarding.fabric).GUID.ToLowerInvariant(), Length = Math.Max(0.001f, discarding.length) };
+                    return new CuttingTable { Fabric = discarding.fabric.GUID.ToLowerInvariant(), Length = Math.Max(0.001f, discarding.length) };
                 }
                 if (displayed != null && displayed.fabric != null && PlayerProgress.Current.ownedFabricPieces.Contains(displayed))
                 {
-                    return new CuttingTable { Fabric = ((ScriptableEnum)displayed.fabric).GUID.ToLowerInvariant(), Length = displayed.length };
+                    return new CuttingTable { Fabric = displayed.fabric.GUID.ToLowerInvariant(), Length = displayed.length };
                 }
                 if (current != null && current.Table.Fabric != null)
                 {
@@ -909,7 +909,7 @@ namespace DressmakerCoop.Plugin
             }
             if (displayed != null && displayed.fabric != null)
             {
-                return new CuttingTable { Fabric = ((ScriptableEnum)displayed.fabric).GUID.ToLowerInvariant(), Length = displayed.length };
+                return new CuttingTable { Fabric = displayed.fabric.GUID.ToLowerInvariant(), Length = displayed.length };
             }
             if (current != null)
             {
@@ -922,7 +922,7 @@ namespace DressmakerCoop.Plugin
             }
             // With no table and no shared garment, the first cut panel's fabric is reported with a
             // length of 10.
-            return new CuttingTable { Fabric = ((ScriptableEnum)cutPanel.fabric).GUID.ToLowerInvariant(), Length = 10f };
+            return new CuttingTable { Fabric = cutPanel.fabric.GUID.ToLowerInvariant(), Length = 10f };
         }
 
         /// <summary>
@@ -1248,7 +1248,7 @@ namespace DressmakerCoop.Plugin
                         AccessTools.Field(typeof(CuttingRoom), "_displayedFabricPiece").SetValue(SingletonBehaviour<CuttingRoom>.Instance, null);
                     }
                     else if (sharedFabric == null
-                        || ((ScriptableEnum)sharedFabric.fabric).GUID.ToLowerInvariant() != current.Table.Fabric
+                        || sharedFabric.fabric.GUID.ToLowerInvariant() != current.Table.Fabric
                         || sharedFabric.length != current.Table.Length)
                     {
                         var fabric = ScriptableEnum.GetValueFromGUID(current.Table.Fabric) as Fabric;
